@@ -1,0 +1,67 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public class ButtonHoverImageToggle : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+{
+    [SerializeField]
+    private Image targetImage;
+
+    [SerializeField]
+    private bool hideOnStart = true;
+
+    private void Awake()
+    {
+        ResolveTargetImage();
+
+        if (hideOnStart)
+        {
+            SetImageVisible(false);
+        }
+    }
+
+    public void OnPointerEnter(PointerEventData eventData)
+    {
+        SetImageVisible(true);
+    }
+
+    public void OnPointerExit(PointerEventData eventData)
+    {
+        SetImageVisible(false);
+    }
+
+    private void SetImageVisible(bool isVisible)
+    {
+        // Retried because a destroyed Image also compares equal to null.
+        if (targetImage == null)
+        {
+            ResolveTargetImage();
+        }
+
+        if (targetImage == null)
+        {
+            return;
+        }
+
+        targetImage.enabled = isVisible;
+    }
+
+    private void ResolveTargetImage()
+    {
+        if (targetImage != null)
+        {
+            return;
+        }
+
+        // An Image on this object wins over any child Image, so a button's own background would be
+        // the one toggled.
+        targetImage = GetComponent<Image>();
+        if (targetImage != null)
+        {
+            return;
+        }
+
+        // Passing true also finds Images on inactive children.
+        targetImage = GetComponentInChildren<Image>(true);
+    }
+}
