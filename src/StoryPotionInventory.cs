@@ -108,10 +108,10 @@ public sealed class StoryPotionInventory : MonoBehaviour
         {
             ProgressManager progress = ProgressManager.EnsureInstance();
 
-            ProgressManager.QuestDeliveryResult result =
+            QuestDeliveryResult result =
                 progress.TryDeliverQuestPotion(questIndex);
 
-            if (result != ProgressManager.QuestDeliveryResult.Success)
+            if (result != QuestDeliveryResult.Success)
                 return false;
 
             onPotionConsumed?.Invoke();
@@ -147,10 +147,10 @@ public sealed class StoryPotionInventory : MonoBehaviour
         {
             ProgressManager progress = ProgressManager.EnsureInstance();
 
-            ProgressManager.QuestDeliveryResult result =
+            QuestDeliveryResult result =
                 progress.TryDeliverQuestPotion(finalQuestIndex);
 
-            if (result != ProgressManager.QuestDeliveryResult.Success)
+            if (result != QuestDeliveryResult.Success)
                 return false;
 
             onFinalPotionConsumed?.Invoke();

@@ -920,8 +920,8 @@ public sealed class TessaHubGuide : MonoBehaviour
             builtInReadingDialogue = DialogueData.CreateRuntime(
                 "tessa_reading_repeat_runtime",
                 "Тесса",
-                usesImmediateSequence: true,
-                autoClose: true,
+                showSpeaker: true,
+                shouldBlockPlayer: true,
                 "Не обращай на меня внимания. Я веду учёт ингредиентов и оборудования.",
                 "После твоего появления Зельевар почему-то попросил перепроверить всё дважды.");
         }

@@ -1,0 +1,152 @@
+using System;
+using System.Globalization;
+using System.IO;
+using TheLastPotion.Progress;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Example
+{
+    /// <summary>
+    /// The typed commands of the start: each presses controls, moves the pointer or steps the frame loop.
+    /// </summary>
+    public sealed class CommandHost
+    {
+        private readonly TextWriter output;
+
+        public CommandHost(TextWriter output)
+        {
+            this.output = output;
+        }
+
+        /// <summary>Runs one command line; false when the run should end.</summary>
+        public bool Execute(string line)
+        {
+            string[] words = line.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#", StringComparison.Ordinal))
+            {
+                return true;
+            }
+
+            switch (words[0].ToLowerInvariant())
+            {
+                case "hold" when words.Length == 3:
+                    Hold(words[1], Number(words[2]));
+                    break;
+                case "press" when words.Length == 2:
+                    Hold(words[1], 0f);
+                    break;
+                case "aim" when words.Length == 3:
+                    Aim(Number(words[1]), Number(words[2]));
+                    break;
+                case "click" when words.Length == 2:
+                    Click(words[1]);
+                    break;
+                case "slide" when words.Length == 3:
+                    Slide(words[1], Number(words[2]));
+                    break;
+                case "wait" when words.Length == 2:
+                    EngineHost.RunSeconds(Number(words[1]));
+                    break;
+                case "state":
+                    output.WriteLine(StateLine());
+                    break;
+                case "quit":
+                    return false;
+                default:
+                    output.WriteLine("unknown command: " + line.Trim());
+                    break;
+            }
+
+            return !EngineHost.QuitRequested;
+        }
+
+        /// <summary>Presses a control, keeps it down for the time (at least one frame) and lets it go.</summary>
+        public static void Hold(string control, float seconds)
+        {
+            InputHost.Press(control);
+            EngineHost.Step();
+            if (seconds > 0f)
+            {
+                EngineHost.RunSeconds(seconds);
+            }
+
+            InputHost.Release(control);
+            EngineHost.Step();
+        }
+
+        /// <summary>Puts the pointer on the world point (x, player height, z).</summary>
+        public static void Aim(float x, float z)
+        {
+            Camera camera = Camera.main;
+            if (camera == null)
+            {
+                return;
+            }
+
+            GameObject player = GameObject.FindGameObjectWithTag("Player");
+            float height = player != null ? player.transform.position.y : 0f;
+            Vector3 screen = camera.WorldToScreenPoint(new Vector3(x, height, z));
+            InputHost.SetMousePosition(new Vector2(screen.x, screen.y));
+            EngineHost.Step();
+        }
+
+        /// <summary>Clicks the active button of that name.</summary>
+        public bool Click(string name)
+        {
+            foreach (Button button in UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
+            {
+                if (button.name == name && button.isActiveAndEnabled)
+                {
+                    ExecuteEvents.Click(button.gameObject);
+                    EngineHost.Step();
+                    return true;
+                }
+            }
+
+            output.WriteLine("no active button named " + name);
+            return false;
+        }
+
+        public bool Slide(string name, float value)
+        {
+            foreach (Slider slider in UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.None))
+            {
+                if (slider.name == name && slider.isActiveAndEnabled)
+                {
+                    slider.value = value;
+                    EngineHost.Step();
+                    return true;
+                }
+            }
+
+            output.WriteLine("no active slider named " + name);
+            return false;
+        }
+
+        /// <summary>One line: scene, player position, health, arrows, gold, quest phase.</summary>
+        public static string StateLine()
+        {
+            string scene = SceneManager.GetActiveScene().name;
+            var player = UnityEngine.Object.FindFirstObjectByType<PlayerHealth>();
+            var shooter = UnityEngine.Object.FindFirstObjectByType<PlayerCrossbowShooter>();
+            ProgressManager progress = ProgressManager.Instance;
+            string position = player != null ? Format(player.transform.position) : "-";
+            string health = player != null ? player.CurrentHealth + "/" + player.MaxHealth : "-";
+            string arrows = shooter != null ? shooter.CurrentAmmo.ToString(CultureInfo.InvariantCulture) : "-";
+            string gold = progress != null ? progress.Gold.ToString(CultureInfo.InvariantCulture) : "-";
+            string quest = progress != null ? progress.CurrentQuestPhase.ToString() : "-";
+            return "state scene=" + scene + " pos=" + position + " health=" + health + " arrows=" + arrows + " gold=" + gold + " quest=" + quest;
+        }
+
+        private static string Format(Vector3 value)
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", value.x, value.y, value.z);
+        }
+
+        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+    }
+}

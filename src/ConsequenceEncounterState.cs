@@ -1,0 +1,17 @@
+public enum ConsequenceEncounterState
+{
+    Awaiting,
+    Activating,
+    IntroDialogue,
+    WarningDialogue,
+    FightingTogether,
+    WaitingForPotion,
+    GivingPotion,
+    DrinkingPotion,
+    Transforming,
+    ReadyForTransformation,
+    FightingConsequence,
+    AfterBattleDialogue,
+    Completed,
+    Interrupted
+}

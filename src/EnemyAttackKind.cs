@@ -1,0 +1,7 @@
+/// <summary>Range class of an attack slot.</summary>
+public enum EnemyAttackKind
+{
+    Close,
+    Medium,
+    Far
+}

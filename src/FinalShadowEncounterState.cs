@@ -1,0 +1,14 @@
+public enum FinalShadowEncounterState
+{
+    Available,
+    Activated,
+    UnknownVoiceDialogue,
+    PlayerDrinkingPotion,
+    ShadowSpawnRequested,
+    FinalBattlePending,
+    FinalBattleStarted,
+    FinalBossDefeated,
+    EndingRequested,
+    Completed,
+    Interrupted
+}

@@ -1,0 +1,6 @@
+public enum LootPickupType
+{
+    Gold,
+    Arrows,
+    HealingPotion
+}

@@ -1,0 +1,6 @@
+public enum MinimapIconType
+{
+    Player,
+    QuestTarget,
+    Custom
+}

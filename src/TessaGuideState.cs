@@ -1,0 +1,10 @@
+public enum TessaGuideState
+{
+    WaitingForIntro,
+    OpeningDialogue,
+    MovingToTourPoint,
+    TourPointDialogue,
+    MovingToReadingPoint,
+    Reading,
+    WaitingForPlayer
+}

@@ -1,0 +1,10 @@
+namespace TheLastPotion.Progress
+{
+    public enum QuestDeliveryResult
+    {
+        Success,
+        WrongQuestTarget,
+        NoActiveDelivery,
+        QuestAlreadyCompleted
+    }
+}

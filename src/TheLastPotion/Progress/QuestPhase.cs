@@ -1,0 +1,10 @@
+namespace TheLastPotion.Progress
+{
+    public enum QuestPhase
+    {
+        NotStarted,
+        DeliverPotion,
+        ReturnToAlchemist,
+        Completed
+    }
+}

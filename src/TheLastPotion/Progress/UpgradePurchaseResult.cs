@@ -1,0 +1,11 @@
+namespace TheLastPotion.Progress
+{
+    public enum UpgradePurchaseResult
+    {
+        Success,
+        AlreadyMaxed,
+        NotEnoughGold,
+        InventoryFull,
+        InvalidAmount
+    }
+}

@@ -1,0 +1,5 @@
+public enum UpgradeStationType
+{
+    Blacksmith,
+    AbilityTable
+}

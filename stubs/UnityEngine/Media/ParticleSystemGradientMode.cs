@@ -1,0 +1,12 @@
+// Stands in for the Unity engine: ParticleSystemGradientMode, which form a MinMaxGradient holds.
+namespace UnityEngine
+{
+    public enum ParticleSystemGradientMode
+    {
+        Color = 0,
+        Gradient = 1,
+        TwoColors = 2,
+        TwoGradients = 3,
+        RandomColor = 4
+    }
+}

@@ -1,0 +1,13 @@
+// Stands in for the Unity engine: RenderQueue, the standard draw-order values of materials.
+namespace UnityEngine.Rendering
+{
+    public enum RenderQueue
+    {
+        Background = 1000,
+        Geometry = 2000,
+        AlphaTest = 2450,
+        GeometryLast = 2500,
+        Transparent = 3000,
+        Overlay = 4000
+    }
+}

@@ -1,0 +1,11 @@
+// Stands in for the Unity engine: UIBehaviour, the MonoBehaviour base of UI components.
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        public virtual bool IsActive()
+        {
+            return isActiveAndEnabled;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stands in for the Unity engine: MaskableGraphic, a Graphic that a Mask above it can clip.
+namespace UnityEngine.UI
+{
+    public abstract class MaskableGraphic : Graphic
+    {
+        public bool maskable { get; set; } = true;
+    }
+}
