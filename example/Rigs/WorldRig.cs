@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Example
 {
@@ -7,6 +8,7 @@ namespace Example
     {
         public static void Build(SceneContext context)
         {
+            SceneKit.Node("EventSystem").AddComponent<EventSystem>();
             if (context.SceneName == GameScenes.MainMenu || context.SceneName == GameScenes.Loading)
             {
                 return;
