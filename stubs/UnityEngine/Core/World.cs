@@ -1,6 +1,7 @@
 // Stands in for the Unity engine: the registry of live objects and the lifecycle messages sent to scripts.
 using System;
 using System.Collections.Generic;
+using System.Linq.Expressions;
 using System.Reflection;
 using UnityEngine.SceneManagement;
 
@@ -12,6 +13,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object target, float dueTime)> pendingDestroys = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string), Func<object, object, object>> invokerCache = new Dictionary<(Type, string), Func<object, object, object>>();
         private static readonly HashSet<GameObject> suspendedRoots = new HashSet<GameObject>();
         private static int suspendCount;
         private static int creationCounter;
@@ -257,28 +259,55 @@ namespace UnityEngine
 
         internal static bool SendMessageTo(Object target, string method, object arg)
         {
-            MethodInfo info = FindMethod(target.GetType(), method);
-            if (info == null)
+            Func<object, object, object> invoker = FindInvoker(target.GetType(), method);
+            if (invoker == null)
             {
                 return false;
             }
 
-            ParameterInfo[] parameters = info.GetParameters();
-            object[] args = parameters.Length == 0 ? null : new[] { arg };
             try
             {
-                object result = info.Invoke(target, args);
+                object result = invoker(target, arg);
                 if (result is System.Collections.IEnumerator routine && target is MonoBehaviour behaviour)
                 {
                     behaviour.StartCoroutine(routine);
                 }
             }
-            catch (TargetInvocationException exception)
+            catch (Exception exception)
             {
-                Debug.LogException(exception.InnerException ?? exception);
+                Debug.LogException(exception);
             }
 
             return true;
+        }
+
+        /// <summary>A compiled call of the message method (0 or 1 parameter), cached per type and name.</summary>
+        private static Func<object, object, object> FindInvoker(Type type, string method)
+        {
+            if (invokerCache.TryGetValue((type, method), out Func<object, object, object> cached))
+            {
+                return cached;
+            }
+
+            MethodInfo info = FindMethod(type, method);
+            Func<object, object, object> invoker = null;
+            if (info != null)
+            {
+                ParameterExpression target = Expression.Parameter(typeof(object), "target");
+                ParameterExpression arg = Expression.Parameter(typeof(object), "arg");
+                ParameterInfo[] parameters = info.GetParameters();
+                Expression call = Expression.Call(
+                    Expression.Convert(target, info.DeclaringType),
+                    info,
+                    parameters.Length == 0 ? Array.Empty<Expression>() : new Expression[] { Expression.Convert(arg, parameters[0].ParameterType) });
+                Expression body = info.ReturnType == typeof(void)
+                    ? Expression.Block(call, Expression.Constant(null))
+                    : Expression.Convert(call, typeof(object));
+                invoker = Expression.Lambda<Func<object, object, object>>(body, target, arg).Compile();
+            }
+
+            invokerCache[(type, method)] = invoker;
+            return invoker;
         }
 
         internal static MethodInfo FindMethod(Type type, string method)
