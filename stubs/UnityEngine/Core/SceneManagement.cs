@@ -204,8 +204,8 @@ namespace UnityEngine.SceneManagement
             if (activeHandle != 0)
             {
                 World.DestroyScene(activeHandle);
-                loadedNames.Remove(activeHandle);
                 sceneUnloaded?.Invoke(previous);
+                loadedNames.Remove(activeHandle);
             }
 
             int handle = nextHandle++;
