@@ -284,6 +284,11 @@ namespace UnityEngine
                 {
                     coroutine.resumeAt = Time.time + seconds.seconds;
                 }
+                else if (current is CustomYieldInstruction custom)
+                {
+                    // As in Unity, the instruction is first asked in the frame it is yielded (a realtime wait starts now).
+                    _ = custom.keepWaiting;
+                }
 
                 return;
             }
