@@ -30,6 +30,12 @@ public class ButtonHoverImageToggle : MonoBehaviour, IPointerEnterHandler, IPoin
         SetImageVisible(false);
     }
 
+    // A hidden button gets no pointer exit, so its image would stay shown when it comes back.
+    private void OnDisable()
+    {
+        SetImageVisible(false);
+    }
+
     private void SetImageVisible(bool isVisible)
     {
         // Retried because a destroyed Image also compares equal to null.
