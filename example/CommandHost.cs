@@ -16,6 +16,7 @@ namespace Example
     public sealed class CommandHost
     {
         private readonly TextWriter output;
+        private GameObject hovered;
 
         public CommandHost(TextWriter output)
         {
@@ -44,6 +45,12 @@ namespace Example
                     break;
                 case "click" when words.Length == 2:
                     Click(words[1]);
+                    break;
+                case "hover" when words.Length == 2:
+                    Hover(words[1]);
+                    break;
+                case "show" when words.Length == 2:
+                    output.WriteLine(Show(words[1]));
                     break;
                 case "slide" when words.Length == 3:
                     Slide(words[1], Number(words[2]));
@@ -109,6 +116,53 @@ namespace Example
 
             output.WriteLine("no active button named " + name);
             return false;
+        }
+
+        /// <summary>Moves the pointer onto the active object of that name (and off the one it was on).</summary>
+        public void Hover(string name)
+        {
+            GameObject target = GameObject.Find(name);
+            if (hovered != null)
+            {
+                ExecuteEvents.Execute(hovered, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+            }
+
+            hovered = target;
+            if (target != null)
+            {
+                ExecuteEvents.Execute(target, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+            }
+            else
+            {
+                output.WriteLine("no active object named " + name);
+            }
+
+            EngineHost.Step();
+        }
+
+        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, and its text.</summary>
+        public static string Show(string name)
+        {
+            Transform found = null;
+            foreach (Transform node in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
+            {
+                string path = node.parent != null ? node.parent.name + "/" + node.name : node.name;
+                if ((node.name == name || path == name) && (found == null || !found.gameObject.activeInHierarchy))
+                {
+                    found = node;
+                }
+            }
+
+            if (found == null)
+            {
+                return "show " + name + " not found";
+            }
+
+            var label = found.GetComponent<TMPro.TMP_Text>();
+            var image = found.GetComponent<Image>();
+            return "show " + name + " active=" + found.gameObject.activeInHierarchy
+                + (image != null ? " image=" + image.enabled : "")
+                + (label != null ? " text='" + label.VisibleText + "'" : "");
         }
 
         public bool Slide(string name, float value)

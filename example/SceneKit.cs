@@ -79,6 +79,15 @@ namespace Example
 
         public static GameObject Prefab(string name) => EngineHost.CreatePrefab(name);
 
+        /// <summary>Missing art: a blank sprite standing for the named picture.</summary>
+        public static Sprite BlankSprite(string name)
+        {
+            var texture = new Texture2D(16, 16) { name = name };
+            Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
+        }
+
         public static Canvas Canvas(string name, int sortingOrder = 0)
         {
             var node = new GameObject(name, typeof(RectTransform));

@@ -245,9 +245,11 @@ namespace Tests
             Assert.Equal("3", Text("HealingPotionCount").text);
             Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(1, 4).Select(i => Node("HealingPotion" + i).activeSelf).ToArray());
             Assert.Equal(new[] { true, false, false, false }, Enumerable.Range(1, 4).Select(i => Node("QuestDone" + i).activeSelf).ToArray());
+            Assert.Equal("Eliara Potion", Node("StoryPotionIcon").GetComponent<Image>().sprite.name);
 
             Assert.Equal(QuestDeliveryResult.Success, Progress.TryDeliverQuestPotion(1));
             Assert.True(Node("QuestDone2").activeSelf);
+            Assert.Equal("Empty Potion Slot", Node("StoryPotionIcon").GetComponent<Image>().sprite.name);
             Progress.AddGold(3);
             Run(0.5f);
             Assert.Equal("80", Text("GoldText").text);

@@ -274,9 +274,9 @@ namespace Example
             database.name = "MinimapIconDatabase";
             SceneKit.Set(database, "entries", new List<MinimapIconDatabase.Entry>
             {
-                new MinimapIconDatabase.Entry { Type = MinimapIconType.Player, Icon = IconSprite("Player Arrow"), Tint = Color.white, Size = new Vector2(22f, 22f) },
-                new MinimapIconDatabase.Entry { Type = MinimapIconType.QuestTarget, Icon = IconSprite("Quest Pin"), Tint = new Color(1f, 0.85f, 0.2f), Size = new Vector2(20f, 20f) },
-                new MinimapIconDatabase.Entry { Type = MinimapIconType.Custom, Icon = IconSprite("Dot"), Tint = Color.white, Size = new Vector2(14f, 14f) }
+                new MinimapIconDatabase.Entry { Type = MinimapIconType.Player, Icon = SceneKit.BlankSprite("Player Arrow"), Tint = Color.white, Size = new Vector2(22f, 22f) },
+                new MinimapIconDatabase.Entry { Type = MinimapIconType.QuestTarget, Icon = SceneKit.BlankSprite("Quest Pin"), Tint = new Color(1f, 0.85f, 0.2f), Size = new Vector2(20f, 20f) },
+                new MinimapIconDatabase.Entry { Type = MinimapIconType.Custom, Icon = SceneKit.BlankSprite("Dot"), Tint = Color.white, Size = new Vector2(14f, 14f) }
             });
 
             SnapshotMinimapController minimap = SceneKit.Add<SnapshotMinimapController>(frame.gameObject);
@@ -292,14 +292,6 @@ namespace Example
             SceneKit.Set(minimap, "playerRotationSource", MinimapPlayerRotationSource.AimDirection);
             // The 3D arrow stays on beside the minimap in these scenes.
             SceneKit.Set(minimap, "disableLegacyNavigationArrow", false);
-        }
-
-        private static Sprite IconSprite(string name)
-        {
-            var texture = new Texture2D(16, 16) { name = name };
-            Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, 16f, 16f), new Vector2(0.5f, 0.5f));
-            sprite.name = name;
-            return sprite;
         }
 
         private static T[] All<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID);

@@ -54,14 +54,12 @@ namespace Example
         }
 
         /// <summary>
-        /// The animator controller of the hero: the movement values, the crossbow's "Shoot", the use-item
+        /// The animator controller of the hero: the crossbow's "Shoot", the use-item
         /// "UseItem" of PlayerAnimator and the story drink "DrinkPotion"; each trigger is also a state.
         /// </summary>
         public static RuntimeAnimatorController PlayerController()
         {
             var controller = new RuntimeAnimatorController("Player",
-                new AnimatorControllerParameter("Speed", AnimatorControllerParameterType.Float),
-                new AnimatorControllerParameter("IsMoving", AnimatorControllerParameterType.Bool),
                 new AnimatorControllerParameter("Shoot", AnimatorControllerParameterType.Trigger),
                 new AnimatorControllerParameter("UseItem", AnimatorControllerParameterType.Trigger),
                 new AnimatorControllerParameter("DrinkPotion", AnimatorControllerParameterType.Trigger));
@@ -76,6 +74,7 @@ namespace Example
         public static GameObject ArrowPrefab()
         {
             GameObject arrow = SceneKit.Prefab("Arrow");
+            arrow.layer = EnemyKit.ProjectileLayer;
             CapsuleCollider shaft = arrow.AddComponent<CapsuleCollider>();
             shaft.isTrigger = true;
             shaft.direction = 2;
@@ -84,7 +83,8 @@ namespace Example
             Rigidbody body = arrow.AddComponent<Rigidbody>();
             body.isKinematic = true;
             body.useGravity = false;
-            SceneKit.Add<ArrowProjectile>(arrow);
+            ArrowProjectile projectile = SceneKit.Add<ArrowProjectile>(arrow);
+            SceneKit.Set(projectile, "targetMask", (LayerMask)~(1 << EnemyKit.ProjectileLayer));
             return arrow;
         }
 
@@ -190,6 +190,12 @@ namespace Example
             SceneKit.Set(inventoryUi, "goldText", goldText);
             SceneKit.Set(inventoryUi, "storyPotionSlotImage", storySlotImage);
             SceneKit.Set(inventoryUi, "storyPotionSlotRoot", storySlot);
+            SceneKit.Set(inventoryUi, "emptyStoryPotionSlotSprite", SceneKit.BlankSprite("Empty Potion Slot"));
+            SceneKit.Set(inventoryUi, "questPotionSprites", new[]
+            {
+                SceneKit.BlankSprite("Sir Edric Potion"), SceneKit.BlankSprite("Eliara Potion"),
+                SceneKit.BlankSprite("Rowan Potion"), SceneKit.BlankSprite("Final Potion")
+            });
             SceneKit.Set(inventoryUi, "completedQuestIndicators", questIndicators);
             SceneKit.Set(inventoryUi, "healingPotionMainIcon", potionIcon);
             SceneKit.Set(inventoryUi, "healingPotionSlots", potionSlots);
