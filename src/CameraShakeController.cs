@@ -18,8 +18,6 @@ public class CameraShakeController : MonoBehaviour
     private Vector3 basePosition;
     private Vector3 shakenPosition;
 
-    public bool IsShaking => remaining > 0f;
-
     /// <summary>Starts (or restarts) one shake of the preset duration.</summary>
     public void Shake()
     {

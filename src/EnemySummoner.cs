@@ -11,7 +11,7 @@ using UnityEngine.AI;
 public class EnemySummoner : MonoBehaviour
 {
     [Header("Profiles")]
-    [SerializeField] private EnemySummonProfile[] profiles = Array.Empty<EnemySummonProfile>();
+    [SerializeField] private Profile[] profiles = Array.Empty<Profile>();
 
     [Header("Placement")]
     [Tooltip("Centre of the spawn ring; the summoner itself when empty.")]
@@ -26,7 +26,7 @@ public class EnemySummoner : MonoBehaviour
     /// </summary>
     public bool RequestProfile(string profileId)
     {
-        EnemySummonProfile profile = FindProfile(profileId);
+        Profile profile = FindProfile(profileId);
         if (profile == null)
         {
             Debug.LogWarning($"{name}: no summon profile '{profileId}'.", this);
@@ -37,7 +37,7 @@ public class EnemySummoner : MonoBehaviour
         int index = 0;
         int spawned = 0;
 
-        foreach (EnemySummonEntry entry in profile.enemies)
+        foreach (Entry entry in profile.enemies)
         {
             if (entry == null || entry.prefab == null)
             {
@@ -122,14 +122,14 @@ public class EnemySummoner : MonoBehaviour
         return true;
     }
 
-    private EnemySummonProfile FindProfile(string profileId)
+    private Profile FindProfile(string profileId)
     {
         if (string.IsNullOrWhiteSpace(profileId) || profiles == null)
         {
             return null;
         }
 
-        foreach (EnemySummonProfile profile in profiles)
+        foreach (Profile profile in profiles)
         {
             if (profile != null && profile.id == profileId)
             {
@@ -139,35 +139,35 @@ public class EnemySummoner : MonoBehaviour
 
         return null;
     }
-}
 
-[Serializable]
-public class EnemySummonProfile
-{
-    public string id = "default";
-    public EnemySummonEntry[] enemies = Array.Empty<EnemySummonEntry>();
-
-    public int TotalCount
+    [Serializable]
+    public sealed class Profile
     {
-        get
-        {
-            int total = 0;
-            foreach (EnemySummonEntry entry in enemies)
-            {
-                if (entry != null && entry.prefab != null)
-                {
-                    total += entry.count;
-                }
-            }
+        public string id = "default";
+        public Entry[] enemies = Array.Empty<Entry>();
 
-            return total;
+        public int TotalCount
+        {
+            get
+            {
+                int total = 0;
+                foreach (Entry entry in enemies)
+                {
+                    if (entry != null && entry.prefab != null)
+                    {
+                        total += entry.count;
+                    }
+                }
+
+                return total;
+            }
         }
     }
-}
 
-[Serializable]
-public class EnemySummonEntry
-{
-    public GameObject prefab;
-    [Min(1)] public int count = 1;
+    [Serializable]
+    public sealed class Entry
+    {
+        public GameObject prefab;
+        [Min(1)] public int count = 1;
+    }
 }

@@ -274,7 +274,7 @@ namespace Tests
             Assert.Contains("Knockdown", ally.GetComponent<Animator>().FiredTriggers);
             Assert.False(ally.GetComponent<SirEdricAllyAI>().enabled);
             Assert.True(RunUntil(() => GameObject.Find("Transformation Fog").GetComponent<ParticleSystem>().isPlaying, 1f));
-            Assert.True(Camera.main.GetComponent<CameraShakeController>().IsShaking);
+            Assert.True((float)SceneKit.Get(Camera.main.GetComponent<CameraShakeController>(), "remaining") > 0f);
             Assert.True(RunUntil(() => !ally.activeSelf, 1f));
             GameObject boss = encounter.transform.Find("Twisted Knight").gameObject;
             Assert.False(boss.activeSelf);
@@ -425,7 +425,7 @@ namespace Tests
 
             Assert.True(RunUntil(() => GameObject.Find("Boss Health Panel") != null, 3f));
             Assert.Equal("Тень", GameObject.Find("Boss Name").GetComponent<TMP_Text>().text);
-            Assert.True(Camera.main.GetComponent<CameraShakeController>().IsShaking);
+            Assert.True((float)SceneKit.Get(Camera.main.GetComponent<CameraShakeController>(), "remaining") > 0f);
             Assert.True(RunUntil(() => final.State == FinalShadowEncounterState.FinalBattleStarted, 2f));
             Assert.False(Player.GetComponent<PlayerStoryLock>().IsLocked);
 

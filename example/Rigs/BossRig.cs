@@ -51,7 +51,7 @@ namespace Example
             {
                 Profile("shadow_phase_1_slimes", slime, 3),
                 Profile("shadow_phase_2_beholder", beholder, 1),
-                new EnemySummonProfile
+                new EnemySummoner.Profile
                 {
                     id = "shadow_phase_3_mixed",
                     enemies = new[] { Entry(slime, 2), Entry(beholder, 1) }
@@ -68,14 +68,14 @@ namespace Example
             return shadow;
         }
 
-        public static EnemySummonProfile Profile(string id, GameObject prefab, int count)
+        public static EnemySummoner.Profile Profile(string id, GameObject prefab, int count)
         {
-            return new EnemySummonProfile { id = id, enemies = new[] { Entry(prefab, count) } };
+            return new EnemySummoner.Profile { id = id, enemies = new[] { Entry(prefab, count) } };
         }
 
-        private static EnemySummonEntry Entry(GameObject prefab, int count)
+        private static EnemySummoner.Entry Entry(GameObject prefab, int count)
         {
-            return new EnemySummonEntry { prefab = prefab, count = count };
+            return new EnemySummoner.Entry { prefab = prefab, count = count };
         }
     }
 }
