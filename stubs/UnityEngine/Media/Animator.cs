@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public class Animator : Behaviour
     {
-        private static readonly List<Animator> live = new List<Animator>();
         private static readonly uint[] crcTable = BuildCrcTable();
 
         private RuntimeAnimatorController controller;
@@ -193,21 +192,6 @@ namespace UnityEngine
             stateTime = 0f;
         }
 
-        internal override void OnEngineAttach()
-        {
-            base.OnEngineAttach();
-            if (!live.Contains(this))
-            {
-                live.Add(this);
-            }
-        }
-
-        internal override void OnEngineDestroy()
-        {
-            live.Remove(this);
-            base.OnEngineDestroy();
-        }
-
         internal override void OnEngineActiveChanged(bool nowLive)
         {
             base.OnEngineActiveChanged(nowLive);
@@ -220,7 +204,7 @@ namespace UnityEngine
 
         internal static void UpdateAll(float deltaTime)
         {
-            foreach (Animator animator in live.ToArray())
+            foreach (Animator animator in FindObjectsByType<Animator>(FindObjectsSortMode.None))
             {
                 if (animator && animator.isActiveAndEnabled && animator.controller)
                 {
@@ -228,8 +212,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        internal static void ResetRegistry() => live.Clear();
 
         private void Advance(float deltaTime)
         {

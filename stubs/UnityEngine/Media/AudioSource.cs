@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public class AudioSource : Behaviour
     {
-        private static readonly List<AudioSource> live = new List<AudioSource>();
 
         private AudioClip currentClip;
         private float sourceVolume = 1f;
@@ -165,21 +164,6 @@ namespace UnityEngine
             Destroy(gameObject, clip.length * Mathf.Max(Time.timeScale, 0.01f));
         }
 
-        internal override void OnEngineAttach()
-        {
-            base.OnEngineAttach();
-            if (!live.Contains(this))
-            {
-                live.Add(this);
-            }
-        }
-
-        internal override void OnEngineDestroy()
-        {
-            live.Remove(this);
-            base.OnEngineDestroy();
-        }
-
         internal override void OnEngineActiveChanged(bool nowLive)
         {
             base.OnEngineActiveChanged(nowLive);
@@ -196,7 +180,7 @@ namespace UnityEngine
         // Audio runs on real time: Time.timeScale does not slow it, AudioListener.pause does.
         internal static void UpdateAll(float unscaledDeltaTime)
         {
-            foreach (AudioSource source in live.ToArray())
+            foreach (AudioSource source in FindObjectsByType<AudioSource>(FindObjectsSortMode.None))
             {
                 if (source && source.isActiveAndEnabled)
                 {
@@ -204,8 +188,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        internal static void ResetRegistry() => live.Clear();
 
         private void Advance(float unscaledDeltaTime)
         {

@@ -14,12 +14,9 @@ namespace UnityEngine
 
     internal static class MediaModule
     {
-        // Forgets registries and static settings (AudioListener, Screen, Cursor, Gizmos, RenderTexture.active, shaders).
+        // Forgets the camera registry and static settings (AudioListener, Screen, Cursor, Gizmos, RenderTexture.active, shaders).
         internal static void ResetModuleState()
         {
-            Animator.ResetRegistry();
-            AudioSource.ResetRegistry();
-            ParticleSystem.ResetRegistry();
             Camera.ResetRegistry();
             AudioListener.ResetStatics();
             Screen.ResetStatics();

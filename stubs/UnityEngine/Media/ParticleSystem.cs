@@ -7,7 +7,6 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
-        private static readonly List<ParticleSystem> live = new List<ParticleSystem>();
 
         // Unity's defaults for a new system.
         private float duration = 5f;
@@ -80,21 +79,6 @@ namespace UnityEngine
             // There are no simulated particles to remove; the call is kept for its callers.
         }
 
-        internal override void OnEngineAttach()
-        {
-            base.OnEngineAttach();
-            if (!live.Contains(this))
-            {
-                live.Add(this);
-            }
-        }
-
-        internal override void OnEngineDestroy()
-        {
-            live.Remove(this);
-            base.OnEngineDestroy();
-        }
-
         internal override void OnEngineActiveChanged(bool nowLive)
         {
             base.OnEngineActiveChanged(nowLive);
@@ -111,7 +95,7 @@ namespace UnityEngine
         // A system that does not loop stops emitting after its duration and is over once the last particle has lived out.
         internal static void UpdateAll(float deltaTime)
         {
-            foreach (ParticleSystem system in live.ToArray())
+            foreach (ParticleSystem system in FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None))
             {
                 if (!system || !system.playing || !system.gameObject.activeInHierarchy)
                 {
@@ -138,8 +122,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        internal static void ResetRegistry() => live.Clear();
 
         private IEnumerable<ParticleSystem> Targets(bool withChildren)
         {
