@@ -29,7 +29,6 @@ namespace UnityEngine
 
         public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
-        public Plane flipped { get { return new Plane(-m_Normal, -m_Distance); } }
 
         public void SetNormalAndPosition(Vector3 inNormal, Vector3 inPoint)
         {
@@ -53,21 +52,11 @@ namespace UnityEngine
             return Vector3.Dot(m_Normal, point) + m_Distance;
         }
 
-        public bool GetSide(Vector3 point)
-        {
-            return GetDistanceToPoint(point) > 0f;
-        }
-
         public bool SameSide(Vector3 inPt0, Vector3 inPt1)
         {
             float d0 = GetDistanceToPoint(inPt0);
             float d1 = GetDistanceToPoint(inPt1);
             return (d0 > 0f && d1 > 0f) || (d0 <= 0f && d1 <= 0f);
-        }
-
-        public Vector3 ClosestPointOnPlane(Vector3 point)
-        {
-            return point - m_Normal * GetDistanceToPoint(point);
         }
 
         // enter is the distance along the ray; it is negative (and false returned) when the plane is behind the ray,
