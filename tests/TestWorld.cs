@@ -27,6 +27,8 @@ namespace Tests
         {
             EngineHost.ResetWorld();
             RestoreStatics();
+            // Patrols, loot and shakes draw random numbers; a fixed seed makes every run the same.
+            UnityEngine.Random.InitState(1);
             dataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dataFolder);
             Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", dataFolder);
