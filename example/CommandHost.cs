@@ -49,8 +49,8 @@ namespace Example
                 case "hover" when words.Length == 2:
                     Hover(words[1]);
                     break;
-                case "show" when words.Length == 2:
-                    output.WriteLine(Show(words[1]));
+                case "show" when words.Length >= 2:
+                    output.WriteLine(Show(string.Join(" ", words, 1, words.Length - 1)));
                     break;
                 case "slide" when words.Length == 3:
                     Slide(words[1], Number(words[2]));
@@ -140,7 +140,7 @@ namespace Example
             EngineHost.Step();
         }
 
-        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, and its text.</summary>
+        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, where, its text and its opacity.</summary>
         public static string Show(string name)
         {
             Transform found = null;
@@ -160,8 +160,10 @@ namespace Example
 
             var label = found.GetComponent<TMPro.TMP_Text>();
             var image = found.GetComponent<Image>();
-            return "show " + name + " active=" + found.gameObject.activeInHierarchy
+            var renderer = found.GetComponent<Renderer>();
+            return "show " + name + " active=" + found.gameObject.activeInHierarchy + " pos=" + Format(found.position)
                 + (image != null ? " image=" + image.enabled : "")
+                + (renderer != null && renderer.material.HasProperty("_Color") ? " alpha=" + renderer.material.GetColor("_Color").a.ToString("0.00", CultureInfo.InvariantCulture) : "")
                 + (label != null ? " text='" + label.VisibleText + "'" : "");
         }
 
