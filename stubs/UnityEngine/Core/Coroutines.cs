@@ -102,7 +102,6 @@ namespace UnityEngine
         internal float resumeAt;
         internal int yieldedFrame;
         internal bool finished;
-        internal bool isInvoke;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator root)
         {
@@ -127,7 +126,6 @@ namespace UnityEngine
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             var coroutine = new Coroutine(owner, routine);
-            coroutine.isInvoke = routine.GetType().Name.Contains("InvokeLater");
             running.Add(coroutine);
             Advance(coroutine);
             return coroutine;
@@ -157,17 +155,6 @@ namespace UnityEngine
             foreach (Coroutine coroutine in running)
             {
                 if (ReferenceEquals(coroutine.owner, owner))
-                {
-                    coroutine.finished = true;
-                }
-            }
-        }
-
-        internal static void StopInvokes(MonoBehaviour owner)
-        {
-            foreach (Coroutine coroutine in running)
-            {
-                if (ReferenceEquals(coroutine.owner, owner) && coroutine.isInvoke)
                 {
                     coroutine.finished = true;
                 }

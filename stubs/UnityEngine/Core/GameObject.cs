@@ -67,7 +67,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isStatic { get; set; }
         public int layer { get; set; }
 
         public string tag
@@ -341,22 +340,6 @@ namespace UnityEngine
             }
 
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var results = new List<GameObject>();
-            foreach (GameObject candidate in World.LiveObjects())
-            {
-                if (candidate.activeInHierarchy && candidate.CompareTag(tag))
-                {
-                    results.Add(candidate);
-                }
-            }
-
-            return results.ToArray();
         }
 
         private bool PathEndsWith(string path)

@@ -10,8 +10,6 @@ namespace UnityEngine
         internal bool startCalled;
         internal int creationOrder;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)
@@ -43,25 +41,5 @@ namespace UnityEngine
             Coroutines.StopAll(this);
         }
 
-        public void Invoke(string methodName, float time)
-        {
-            Coroutines.Start(this, InvokeLater(methodName, time));
-        }
-
-        public void CancelInvoke()
-        {
-            Coroutines.StopInvokes(this);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            World.SendMessageTo(this, methodName, null);
-        }
     }
 }

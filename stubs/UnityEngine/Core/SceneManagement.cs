@@ -48,13 +48,8 @@ namespace UnityEngine.SceneManagement
 
         public string name => SceneManager.NameOf(handle);
         public string path => "Assets/Scenes/" + name + ".unity";
-        public int buildIndex => SceneManager.BuildIndexOf(handle);
-        public bool isLoaded => handle != 0 && SceneManager.IsLoaded(handle);
-        public int rootCount => World.RootsOf(handle).Count;
 
         public bool IsValid() => handle != 0;
-
-        public GameObject[] GetRootGameObjects() => World.RootsOf(handle).ToArray();
 
         public override bool Equals(object other) => other is Scene scene && scene.handle == handle;
         public override int GetHashCode() => handle;
@@ -77,25 +72,9 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => loadedNames.Count;
-        public static int sceneCountInBuildSettings => registeredNames.Count;
-
         internal static int ActiveHandle => activeHandle;
 
         public static Scene GetActiveScene() => new Scene(activeHandle);
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (KeyValuePair<int, string> loaded in loadedNames)
-            {
-                if (loaded.Value == name)
-                {
-                    return new Scene(loaded.Key);
-                }
-            }
-
-            return new Scene(0);
-        }
 
         public static void LoadScene(string sceneName)
         {
@@ -159,10 +138,6 @@ namespace UnityEngine.SceneManagement
             return loadedNames.TryGetValue(handle, out string name) ? name : "";
         }
 
-        internal static int BuildIndexOf(int handle) => registeredNames.IndexOf(NameOf(handle));
-
-        internal static bool IsLoaded(int handle) => handle == DontDestroyOnLoadHandle || loadedNames.ContainsKey(handle);
-
         /// <summary>Async loads move on a step each frame; a held one stops at 0.9 as in Unity.</summary>
         internal static void AdvanceAsyncLoads()
         {
@@ -211,7 +186,6 @@ namespace UnityEngine.SceneManagement
             int handle = nextHandle++;
             loadedNames[handle] = sceneName;
             activeHandle = handle;
-            Time.LevelLoadTime = Time.time;
             World.BuildScene(handle, builders[sceneName]);
             Scene loaded = new Scene(handle);
             activeSceneChanged?.Invoke(previous, loaded);

@@ -11,13 +11,8 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float timeSinceLevelLoad => time - LevelLoadTime;
-        public static float realtimeSinceStartup => unscaledTime;
-        public static double timeAsDouble => time;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
-        internal static float LevelLoadTime { get; set; }
 
         public static float timeScale
         {
@@ -35,7 +30,6 @@ namespace UnityEngine
             fixedDeltaTime = 0.02f;
             frameCount = 0;
             scale = 1f;
-            LevelLoadTime = 0f;
         }
     }
 }

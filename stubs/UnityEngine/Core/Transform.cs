@@ -193,12 +193,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 inParent = localPositionValue + localRotationValue * Vector3.Scale(localScaleValue, point);
@@ -213,12 +207,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
-
-        public Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
 
         public void Translate(Vector3 translation) => Translate(translation, Space.Self);
 
@@ -259,8 +247,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetSiblingIndex() => parentTransform is null ? World.RootIndex(this) : parentTransform.children.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if (parentTransform is null)
@@ -274,16 +260,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
-        }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 

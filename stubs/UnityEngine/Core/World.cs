@@ -79,8 +79,6 @@ namespace UnityEngine
             return roots;
         }
 
-        internal static int RootIndex(Transform transform) => RootsOf(transform.gameObject.SceneHandle).IndexOf(transform.gameObject);
-
         internal static Scene SceneFor(GameObject gameObject) => new Scene(gameObject.IsPrefabAsset ? 0 : gameObject.SceneHandle);
 
         internal static void SetSceneRecursive(Transform transform, int sceneHandle, bool prefabAsset)

@@ -13,13 +13,9 @@ namespace UnityEngine.InputSystem
         {
         }
 
-        public float pressPoint => DefaultPressPoint;
-
         public bool isPressed => ReadValue() >= DefaultPressPoint;
 
         public bool wasPressedThisFrame => pressedSerial == InputHost.FrameSerial;
-
-        public bool wasReleasedThisFrame => releasedSerial == InputHost.FrameSerial;
 
         // Records each crossing of the press point, so a press and release between two frames both show this frame.
         internal override void SetValue(float value)

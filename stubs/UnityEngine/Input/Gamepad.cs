@@ -35,8 +35,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightShoulder => Button("rightShoulder");
         public ButtonControl leftTrigger => Button("leftTrigger");
         public ButtonControl rightTrigger => Button("rightTrigger");
-        public ButtonControl startButton => Button("start");
-        public ButtonControl selectButton => Button("select");
 
         public StickControl leftStick { get; }
 

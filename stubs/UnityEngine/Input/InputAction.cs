@@ -102,16 +102,6 @@ namespace UnityEngine.InputSystem
             return enabled && pressedSerial == InputHost.FrameSerial;
         }
 
-        public bool WasReleasedThisFrame()
-        {
-            return enabled && releasedSerial == InputHost.FrameSerial;
-        }
-
-        public bool IsPressed()
-        {
-            return enabled && enabledSerial != InputHost.FrameSerial && actuatedLastUpdate;
-        }
-
         // Reads the most strongly actuated bound control; default while disabled or before its first input frame.
         public TValue ReadValue<TValue>() where TValue : struct
         {

@@ -15,8 +15,6 @@ namespace UnityEngine.InputSystem
         {
         }
 
-        public ReadOnlyCollection<InputControl> allControls => controls.AsReadOnly();
-
         protected T AddControl<T>(T control) where T : InputControl
         {
             controls.Add(control);

@@ -58,10 +58,6 @@ namespace UnityEngine.InputSystem
         }
 
         // True for every name Press/Release accept: keys, "mouse"/"leftButton"/"rightButton", "gamepad/<button>".
-        public static bool IsKnownControl(string name)
-        {
-            return TryParseButton(name, out _, out _);
-        }
 
         public static void SetMousePosition(Vector2 screenPosition)
         {

@@ -232,8 +232,6 @@ namespace UnityEngine
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
 
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
-
         private static bool IsEqualUsingDot(float dot) { return dot > 1f - kEpsilon; }
 
         public static float Angle(Quaternion a, Quaternion b)

@@ -59,12 +59,5 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                return onUnitSphere * (float)Math.Pow(s_Rng.NextDouble(), 1.0 / 3.0);
-            }
-        }
     }
 }

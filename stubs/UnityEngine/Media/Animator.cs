@@ -55,8 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public int parameterCount => controller ? controller.Parameters.Count : 0;
-
         // Unity's own hash of a name: the standard CRC-32 of its UTF-8 bytes.
         public static int StringToHash(string name)
         {

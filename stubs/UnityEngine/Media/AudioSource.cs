@@ -138,11 +138,6 @@ namespace UnityEngine
             }
         }
 
-        public void UnPause()
-        {
-            paused = false;
-        }
-
         // Makes a temporary object that plays the clip and is destroyed when the clip is over.
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
 

@@ -90,11 +90,6 @@ namespace UnityEngine
             return new Vector3(viewport.x * pixelWidth, viewport.y * pixelHeight, viewport.z);
         }
 
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewport(position));
-        }
-
         // The ray starts on the near plane; a perspective ray leaves from the camera's eye, an orthographic one runs along forward.
         public Ray ViewportPointToRay(Vector3 position)
         {

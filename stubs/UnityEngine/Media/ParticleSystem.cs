@@ -25,7 +25,6 @@ namespace UnityEngine
         [NonSerialized] private float systemTime;
 
         public bool isPlaying => playing;
-        public bool isEmitting => emitting;
         public bool isStopped => !playing;
         public float time => systemTime;
 

@@ -96,8 +96,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool IsCreated() => created;
-
         // Releasing drops the contents; using the texture again recreates it blank.
         public void Release()
         {

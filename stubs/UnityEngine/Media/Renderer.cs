@@ -19,7 +19,6 @@ namespace UnityEngine
         }
 
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
 
         // The world box around the local box, taken through the transform's position, rotation and scale.
         public Bounds bounds

@@ -8,13 +8,6 @@ namespace UnityEngine
         public static float dpi { get; private set; } = 96f;
         public static bool fullScreen { get; set; } = true;
 
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = Mathf.Max(1, width);
-            Screen.height = Mathf.Max(1, height);
-            fullScreen = fullscreen;
-        }
-
         internal static void ResetStatics()
         {
             width = 1920;

@@ -35,11 +35,6 @@ namespace UnityEngine
             EnsurePixels()[Index(x, y)] = Store(color);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            return EnsurePixels()[Index(x, y)];
-        }
-
         public Color32[] GetPixels32()
         {
             Color[] data = EnsurePixels();

@@ -38,11 +38,6 @@ namespace UnityEngine
             return -1;
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < LayerNames.Length ? LayerNames[layer] : "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int result = 0;

@@ -92,16 +92,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrWhiteSpace(json)) return;
-            Type type = objectToOverwrite.GetType();
-            if (!IsObjectType(type)) throw new ArgumentException("JSON must represent an object type.");
-            using JsonDocument document = Parse(json);
-            Populate(document.RootElement, objectToOverwrite, type, 0);
-        }
-
         private static JsonDocument Parse(string json)
         {
             JsonDocument document;

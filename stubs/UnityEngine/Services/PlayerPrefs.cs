@@ -47,11 +47,6 @@ namespace UnityEngine
             return GetFloat(key, 0f);
         }
 
-        public static void SetString(string key, string value)
-        {
-            Store(key, value ?? string.Empty);
-        }
-
         public static string GetString(string key, string defaultValue)
         {
             return Fetch(key, out object value) && value is string s ? s : defaultValue;
@@ -65,25 +60,6 @@ namespace UnityEngine
         public static bool HasKey(string key)
         {
             return Fetch(key, out _);
-        }
-
-        public static void DeleteKey(string key)
-        {
-            if (key == null) throw new ArgumentNullException(nameof(key));
-            lock (gate)
-            {
-                EnsureLoaded();
-                values.Remove(key);
-            }
-        }
-
-        public static void DeleteAll()
-        {
-            lock (gate)
-            {
-                EnsureLoaded();
-                values.Clear();
-            }
         }
 
         public static void Save()

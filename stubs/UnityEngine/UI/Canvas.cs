@@ -13,8 +13,6 @@ namespace UnityEngine
 
         public bool overrideSorting { get; set; }
 
-        public Camera worldCamera { get; set; }
-
         // The topmost Canvas among this object and its parents.
         internal Canvas rootCanvas
         {
@@ -32,11 +30,6 @@ namespace UnityEngine
 
                 return root;
             }
-        }
-
-        internal bool isRootCanvas
-        {
-            get { return rootCanvas == this; }
         }
 
         // Canvas units to screen pixels: set by a CanvasScaler on a screen-space root canvas, else 1.

@@ -38,6 +38,5 @@ namespace UnityEngine.Audio
             return false;
         }
 
-        public bool ClearFloat(string name) => name != null && values.Remove(name);
     }
 }

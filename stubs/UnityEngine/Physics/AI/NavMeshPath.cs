@@ -9,12 +9,6 @@ namespace UnityEngine.AI
 
         public Vector3[] corners => (Vector3[])pathCorners.Clone();
 
-        public void ClearCorners()
-        {
-            pathCorners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
-
         internal void Set(Vector3[] points, NavMeshPathStatus pathStatus)
         {
             pathCorners = points;

@@ -12,18 +12,6 @@ namespace UnityEngine.EventSystems
 
         public bool used { get; private set; }
 
-        public GameObject selectedObject
-        {
-            get { return m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null; }
-            set
-            {
-                if (m_EventSystem != null)
-                {
-                    m_EventSystem.SetSelectedGameObject(value, this);
-                }
-            }
-        }
-
         public void Use()
         {
             used = true;

@@ -27,12 +27,6 @@ namespace UnityEngine.Events
             throw new ArgumentOutOfRangeException(nameof(index), "This event has no persistent listeners.");
         }
 
-        public void RemoveAllListeners()
-        {
-            m_Listeners.Clear();
-            m_Dirty = true;
-        }
-
         protected void AddDelegate(Delegate listener)
         {
             if (listener == null)

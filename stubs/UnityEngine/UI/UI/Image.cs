@@ -26,36 +26,6 @@ namespace UnityEngine.UI
             Right = 1
         }
 
-        public enum OriginVertical
-        {
-            Bottom = 0,
-            Top = 1
-        }
-
-        public enum Origin90
-        {
-            BottomLeft = 0,
-            TopLeft = 1,
-            TopRight = 2,
-            BottomRight = 3
-        }
-
-        public enum Origin180
-        {
-            Bottom = 0,
-            Left = 1,
-            Top = 2,
-            Right = 3
-        }
-
-        public enum Origin360
-        {
-            Bottom = 0,
-            Right = 1,
-            Top = 2,
-            Left = 3
-        }
-
         private float m_FillAmount = 1f;
 
         public Sprite sprite { get; set; }
@@ -74,6 +44,5 @@ namespace UnityEngine.UI
         // One of the Origin* enums (as int) matching fillMethod.
         public int fillOrigin { get; set; }
 
-        public bool preserveAspect { get; set; }
     }
 }

@@ -5,6 +5,5 @@ namespace UnityEngine.UI
     {
         public Texture texture { get; set; }
 
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 }
