@@ -76,14 +76,6 @@ namespace UnityEngine
         public readonly int maxLines;
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SpaceAttribute : Attribute
-    {
-        public SpaceAttribute(float height = 8f)
-        {
-        }
-    }
-
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class ContextMenu : Attribute
     {
@@ -135,11 +127,6 @@ namespace UnityEngine
         public string fileName { get; set; }
         public string menuName { get; set; }
         public int order { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlways : Attribute
-    {
     }
 
     public enum RuntimeInitializeLoadType
