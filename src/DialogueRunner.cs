@@ -348,9 +348,9 @@ public sealed class DialogueRunner : MonoBehaviour
 
     private bool WasInteractPressed()
     {
-        if (inputReader != null && inputReader.InteractPressed)
+        if (inputReader != null)
         {
-            return true;
+            return inputReader.InteractPressed;
         }
 
         // The E key is read directly as a fallback, so it advances dialogue even when no input

@@ -147,7 +147,7 @@ namespace Tests
             Assert.InRange(LineText(Box).VisibleText.Length, 2 * charactersPerSecond - 1, 2 * charactersPerSecond);
         }
 
-        // Typing runs on unscaled time: a pause (timeScale 0) does not freeze the line.
+        // Typing runs on unscaled time: a pause (timeScale 0) does not freeze the line, and E waits for the resume.
         [Fact]
         public void TypingGoesOnWhileTheGameIsPaused()
         {
@@ -160,7 +160,12 @@ namespace Tests
             Run(1f);
 
             Assert.InRange(LineText(Box).VisibleText.Length - before, 10, 11);
+            Press("e");
             Assert.True(Box.IsTyping);
+
+            Press("escape");
+            Press("e");
+            Assert.False(Box.IsTyping);
         }
 
         // A DialogueUI added to a bare object (as SceneTransitionTrigger does) builds its own overlay box.
