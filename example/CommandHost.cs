@@ -140,10 +140,11 @@ namespace Example
             EngineHost.Step();
         }
 
-        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, where, its text and its opacity.</summary>
+        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, how many active ones bear the name, where, its heading, its opacity, a slider's value, its audio and its text.</summary>
         public static string Show(string name)
         {
             Transform found = null;
+            int count = 0;
             foreach (Transform node in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.InstanceID))
             {
                 string path = node.parent != null ? node.parent.name + "/" + node.name : node.name;
@@ -151,6 +152,8 @@ namespace Example
                 {
                     found = node;
                 }
+
+                count += (node.name == name || path == name) && node.gameObject.activeInHierarchy ? 1 : 0;
             }
 
             if (found == null)
@@ -160,10 +163,18 @@ namespace Example
 
             var label = found.GetComponent<TMPro.TMP_Text>();
             var image = found.GetComponent<Image>();
+            var graphic = found.GetComponent<Graphic>();
             var renderer = found.GetComponent<Renderer>();
-            return "show " + name + " active=" + found.gameObject.activeInHierarchy + " pos=" + Format(found.position)
+            var slider = found.GetComponent<Slider>();
+            var source = found.GetComponent<AudioSource>();
+            string clip = source == null ? "" : source.PlayedClips.Count > 0 ? source.PlayedClips[source.PlayedClips.Count - 1] : source.clip != null ? source.clip.name : "-";
+            return "show " + name + " active=" + found.gameObject.activeInHierarchy + " count=" + count + " pos=" + Format(found.position)
+                + " yaw=" + Fixed(found.eulerAngles.y)
                 + (image != null ? " image=" + image.enabled : "")
-                + (renderer != null && renderer.material.HasProperty("_Color") ? " alpha=" + renderer.material.GetColor("_Color").a.ToString("0.00", CultureInfo.InvariantCulture) : "")
+                + (graphic != null ? " alpha=" + Fixed(graphic.color.a) : "")
+                + (renderer != null && renderer.material != null && renderer.material.HasProperty("_Color") ? " alpha=" + Fixed(renderer.material.GetColor("_Color").a) : "")
+                + (slider != null ? " value=" + Fixed(slider.value) : "")
+                + (source != null ? " clip=" + clip + " volume=" + Fixed(source.volume) + " playing=" + source.isPlaying : "")
                 + (label != null ? " text='" + label.VisibleText + "'" : "");
         }
 
@@ -202,6 +213,8 @@ namespace Example
         {
             return string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", value.x, value.y, value.z);
         }
+
+        private static string Fixed(float value) => value.ToString("0.00", CultureInfo.InvariantCulture);
 
         private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
     }

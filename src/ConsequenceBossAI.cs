@@ -309,7 +309,7 @@ public class ConsequenceBossAI : EnemyHybridAI
     {
         // Ignored outside a summon or after this summon already fired, so repeated animation
         // events spawn once.
-        if (!isSummoning || summonEventInvokedThisState)
+        if (isDead || !isSummoning || summonEventInvokedThisState)
         {
             return;
         }

@@ -258,7 +258,7 @@ public sealed class PlayerShadowBossAI:ConsequenceBossAI
     /// </summary>
     public override void SpawnSummons()
     {
-        if(!isSummoning || summonEventInvokedThisState)
+        if(isDead || !isSummoning || summonEventInvokedThisState)
         {
             return;
         }

@@ -179,6 +179,28 @@ namespace Tests
             Assert.True(repositioned);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ABossKilledDuringItsSummonWindUpSummonsNothing(bool playerShadow)
+        {
+            ConsequenceBossAI boss = Arena(() => playerShadow
+                ? UnityEngine.Object.Instantiate(BossRig.ShadowBossPrefab(), new Vector3(0f, 0f, 9f), Quaternion.identity)
+                : BossRig.ConsequenceBoss("Twisted Knight", new Vector3(0f, 0f, 9f), null));
+            boss.gameObject.SetActive(true);
+            boss.AllowCombat();
+            IReadOnlyList<string> triggers = boss.GetComponent<Animator>().FiredTriggers;
+            while (!triggers.Contains("Summon"))
+            {
+                EngineHost.Step();
+            }
+
+            boss.GetComponent<HealthComponent>().TakeDamage(new DamageInfo(1000, Player, CombatFaction.Player, boss.transform.position, Vector3.back));
+            Run(2f);
+
+            Assert.Empty(Summons());
+        }
+
         [Fact]
         public void TheBossBarShowsTheNameAndFollowsTheBossHealthUntilHidden()
         {
