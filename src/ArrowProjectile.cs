@@ -145,6 +145,22 @@ public class ArrowProjectile : ProjectileBase
         FinishHit(hitCollider.transform, hitPoint);
     }
 
+    protected override void FinishHit(Transform hitTransform, Vector3 hitPoint)
+    {
+        // Without clips of its own the bolt sounds the player's arrow impact at the hit point. For
+        // the base call it carries one empty slot, which plays nothing and skips the spell fallback.
+        AudioClip[] ownSounds = impactSounds;
+        if (ownSounds == null || ownSounds.Length == 0)
+        {
+            GameAudioData audioData = GameAudioManager.Instance != null ? GameAudioManager.Instance.Data : null;
+            GameAudioManager.PlayWorldRandom(audioData?.playerArrowImpacts, hitPoint);
+            impactSounds = new AudioClip[1];
+        }
+
+        base.FinishHit(hitTransform, hitPoint);
+        impactSounds = ownSounds;
+    }
+
     private void ApplyKnockback(Collider hitCollider)
     {
         if (knockbackForce <= 0f)

@@ -23,6 +23,8 @@ public sealed class DialogueUI : MonoBehaviour
     private DialogueData currentDialogue;
     private string currentSpeaker = string.Empty;
     private Coroutine typingRoutine;
+    private AudioSource typingAudioSource;
+    private float nextTypingSoundTime;
 
     public bool IsTyping { get; private set; }
 
@@ -47,6 +49,7 @@ public sealed class DialogueUI : MonoBehaviour
         EnsureRuntimeUi();
         StopTyping();
         currentDialogue = dialogue;
+        GameAudioManager.PlayUiRandom(AudioData?.dialogueOpen);
 
         if (panel != null)
         {
@@ -104,6 +107,12 @@ public sealed class DialogueUI : MonoBehaviour
 
         SetPortrait(line.PortraitOverride != null ? line.PortraitOverride : (currentDialogue != null ? currentDialogue.Portrait : null));
 
+        // A line after another one sounds the advance; the first one follows the opening sound.
+        if (lineText.text.Length > 0)
+        {
+            GameAudioManager.PlayUiRandom(AudioData?.dialogueAdvance);
+        }
+
         lineText.text = line.Text ?? string.Empty;
         lineText.maxVisibleCharacters = 0;
         // Builds the mesh now, so textInfo.characterCount is valid for the new text.
@@ -139,6 +148,12 @@ public sealed class DialogueUI : MonoBehaviour
     public void HideDialogue()
     {
         StopTyping();
+        // Only a box that showed a dialogue sounds its closing; the hide in Awake stays silent.
+        if (currentDialogue != null)
+        {
+            GameAudioManager.PlayUiRandom(AudioData?.dialogueClose);
+        }
+
         currentDialogue = null;
 
         if (panel != null)
@@ -164,6 +179,7 @@ public sealed class DialogueUI : MonoBehaviour
             {
                 timer -= secondsPerCharacter;
                 visible++;
+                PlayTypingSound();
             }
 
             lineText.maxVisibleCharacters = visible;
@@ -171,6 +187,34 @@ public sealed class DialogueUI : MonoBehaviour
 
         typingRoutine = null;
         CompleteCurrentLine();
+    }
+
+    private static GameAudioData AudioData => GameAudioManager.Instance != null ? GameAudioManager.Instance.Data : null;
+
+    /// <summary>
+    /// Types with the audio data's click as FirstGameIntroSequence does: at most one per the data's
+    /// interval of unscaled time, at its volume, each click cutting off the last one.
+    /// </summary>
+    private void PlayTypingSound()
+    {
+        GameAudioData data = AudioData;
+        if (data == null || Time.unscaledTime < nextTypingSoundTime)
+        {
+            return;
+        }
+
+        if (typingAudioSource == null)
+        {
+            typingAudioSource = gameObject.AddComponent<AudioSource>();
+            typingAudioSource.playOnAwake = false;
+            typingAudioSource.ignoreListenerPause = true;
+        }
+
+        typingAudioSource.Stop();
+        typingAudioSource.clip = GameAudioData.GetRandomClip(data.dialogueTyping);
+        typingAudioSource.volume = data.DialogueTypingVolume * GameAudioManager.Instance.UiVolume;
+        typingAudioSource.Play();
+        nextTypingSoundTime = Time.unscaledTime + data.DialogueTypingMinInterval;
     }
 
     private void StopTyping()

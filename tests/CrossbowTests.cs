@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Example;
 using TheLastPotion.Progress;
 using TMPro;
@@ -207,7 +208,8 @@ namespace Tests
 
         private static int Health(GameObject target) => target.GetComponent<HealthComponent>().CurrentHealth;
 
-        // Hits come from the player's side with the hit point and direction; the bolt sticks where it stops.
+        // Hits come from the player's side with the hit point and direction, sounding the bolt's impact there; the bolt
+        // sticks where it stops.
         [Fact]
         public void ArrowHitsAsThePlayerFactionAndSticksInTheEnemy()
         {
@@ -225,6 +227,9 @@ namespace Tests
             Assert.Equal(Vector3.forward, hit.HitDirection);
             Assert.InRange(hit.HitPoint.z, Range.z + 4f, Range.z + 5f);
             Assert.Equal(enemy.transform, arrow.transform.parent);
+            AudioSource impact = Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Single(source => source.name.Contains("impact"));
+            Assert.StartsWith("[Audio] player_arrow_impact", impact.name);
+            Assert.Equal(hit.HitPoint, impact.transform.position);
         }
 
         // pierceCount further targets are passed; the bolt stops in the next one.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Example;
 using TheLastPotion.Progress;
@@ -68,7 +69,8 @@ namespace Tests
 
         private static int Gold => ProgressManager.Instance.Gold;
 
-        // Job 1: a talker's dialogue opens the box, types, advances on E, and releases everything at the end.
+        // Job 1: a talker's dialogue opens the box, types (a click per the data's interval), advances on E, and releases
+        // everything at the end, sounding the opening, the next line and the closing.
         [Fact]
         public void TalkerDialogueTypesAdvancesOnEAndReleasesEverything()
         {
@@ -77,6 +79,9 @@ namespace Tests
             PlayerStoryLock storyLock = Player.GetComponent<PlayerStoryLock>();
             int completed = 0;
             DialogueData data = DialogueData.CreateRuntime("smith_first", "Кузнец", true, true, FirstLine, "Заходи ещё.");
+
+            IReadOnlyList<string> ui = ((AudioSource)SceneKit.Get(GameAudioManager.Instance, "uiAudioSource")).PlayedClips;
+            int before = ui.Count;
 
             Assert.True(runner.TryStartDialogue(data, () => completed++));
             Run(0.3f);
@@ -90,6 +95,10 @@ namespace Tests
             Assert.True(storyLock.IsLocked);
             Run(0.5f);
             Assert.True(GameAudioManager.Instance.WorldDuckingMultiplier < 1f);
+            AudioSource typing = Box.GetComponent<AudioSource>();
+            Assert.InRange(typing.PlayedClips.Count, 3, 5);
+            Assert.StartsWith("dialogue_typing", typing.PlayedClips[0]);
+            Assert.Equal(0.05f, typing.volume, 3);
 
             Press("e");
             Assert.False(Box.IsTyping);
@@ -108,6 +117,7 @@ namespace Tests
             Assert.Equal(1f, GameAudioManager.Instance.WorldDuckingMultiplier);
             Assert.Contains(Log, line => line.Contains("DialogueUI: Кузнец: " + FirstLine));
             Assert.Contains(Log, line => line.Contains("DialogueUI: Кузнец: Заходи ещё."));
+            Assert.Equal(new[] { "dialogue_open_01", "dialogue_advance_01", "dialogue_close_01" }, ui.Skip(before));
         }
 
         // Job 2: the preset saved with Set(preset, true) is read after a restart and sets the typing speed.
