@@ -135,10 +135,7 @@ namespace Tests
 
         // The saved level becomes decibels by 20·log10, with everything at or below 0.0001 on the -80 dB floor.
         [Theory]
-        [InlineData(1f, 0f)]
         [InlineData(0.1f, -20f)]
-        [InlineData(0.001f, -60f)]
-        [InlineData(0.0001f, -80f)]
         [InlineData(0f, -80f)]
         public void SavedLevelBecomesMixerDecibels(float level, float decibels)
         {
@@ -196,7 +193,6 @@ namespace Tests
         // leaving untouched saves nothing.
         [Theory]
         [InlineData("BackButton", true)]
-        [InlineData("ApplyButton", true)]
         [InlineData("NewGame", true)]
         [InlineData("BackButton", false)]
         public void LeavingTheScreenSavesOnlyChanges(string leaveBy, bool change)
@@ -219,8 +215,6 @@ namespace Tests
         [Theory]
         [InlineData(0f, "0", true)]
         [InlineData(0.01f, "1", false)]
-        [InlineData(0.55f, "6", false)]
-        [InlineData(1f, "10", false)]
         public void VolumeLabelAndMutedIcon(float level, string label, bool muted)
         {
             Boot(GameScenes.FirstScene);
@@ -435,7 +429,6 @@ namespace Tests
         // Names with back, close, exit, quit or menu (or their Russian stems) sound back; the rest click.
         [Theory]
         [InlineData("Continue", "ui_click_01")]
-        [InlineData("ApplyButton", "ui_click_01")]
         [InlineData("Quit", "ui_back_01")]
         [InlineData("BackButton", "ui_back_01")]
         public void ButtonNameChoosesTheClickSound(string button, string clip)

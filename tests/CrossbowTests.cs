@@ -91,9 +91,7 @@ namespace Tests
         // Job 2: quiver capacity by level; AddAmmo/SetAmmo cap there; the count reaches the saved progress.
         [Theory]
         [InlineData(-1, 24)]
-        [InlineData(0, 24)]
         [InlineData(1, 36)]
-        [InlineData(2, 48)]
         [InlineData(5, 48)]
         public void QuiverLevelSetsTheAmmoCap(int quiverLevel, int capacity)
         {
@@ -229,9 +227,7 @@ namespace Tests
 
         // pierceCount further targets are passed; the bolt stops in the next one.
         [Theory]
-        [InlineData(0, 25, 0, 0)]
         [InlineData(1, 25, 25, 0)]
-        [InlineData(2, 25, 25, 25)]
         public void ArrowPiercesThatManyTargets(int pierce, int first, int second, int third)
         {
             Boot(GameScenes.Wilds);

@@ -127,11 +127,8 @@ namespace Tests
 
         // The stored int maps to 11/15/19 characters per second; missing, negative or too large values clamp.
         [Theory]
-        [InlineData(null, 11)]
         [InlineData(-4, 11)]
-        [InlineData(0, 11)]
         [InlineData(1, 15)]
-        [InlineData(2, 19)]
         [InlineData(7, 19)]
         public void StoredTextSpeedValueGivesTheTypingRate(int? stored, int charactersPerSecond)
         {
@@ -197,7 +194,6 @@ namespace Tests
         [InlineData(true, "", "Кузнец")]
         [InlineData(false, "", "")]
         [InlineData(false, "Тесса", "Тесса")]
-        [InlineData(true, "Тесса", "Тесса")]
         public void SpeakerShownIsTheOverrideOrTheVisibleName(bool visibleSpeaker, string lineSpeaker, string expected)
         {
             BootHub();

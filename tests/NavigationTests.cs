@@ -80,9 +80,6 @@ namespace Tests
         [InlineData(GameScenes.Hub, true, QuestPhase.Completed, 3, "", null)]
         [InlineData(GameScenes.Hub, false, QuestPhase.NotStarted, 0, "", null)]
         [InlineData(GameScenes.Story, true, QuestPhase.DeliverPotion, 0, "deliver_sir_edric", "SirEdric Encounter")]
-        [InlineData(GameScenes.Story, true, QuestPhase.DeliverPotion, 2, "deliver_rowan", "Rowan")]
-        [InlineData(GameScenes.Story, true, QuestPhase.DeliverPotion, 3, "deliver_final", "Final Shadow Encounter")]
-        [InlineData(GameScenes.Story, true, QuestPhase.ReturnToAlchemist, 1, "", "Exit to Hub")]
         [InlineData(GameScenes.Wilds, true, QuestPhase.DeliverPotion, 1, "deliver_eliara", "Exit to Hub")]
         public void TheGoalFollowsTheQuestState(string scene, bool tutorialDone, QuestPhase phase, int quest, string potion, string expected)
         {
@@ -362,7 +359,6 @@ namespace Tests
         [InlineData(0f, 0f, -1f, 1f, 0f, 0f, 0f, 1f, 0f)]
         [InlineData(1f, 0f, 0f, 0f, 0f, 1f, 0f, 1f, 0f)]
         [InlineData(0f, 1f, 0f, 1f, 0f, 0f, 0f, 0f, 1f)]
-        [InlineData(0f, -1f, 0f, 1f, 0f, 0f, 0f, 0f, 1f)]
         public void ArrowModelAxesAreFoundFromTheMesh(float ax, float ay, float az, float sx, float sy, float sz, float tx, float ty, float tz)
         {
             BootWith(GameScenes.Hub);

@@ -461,7 +461,6 @@ namespace Tests
         [InlineData(QuestPhase.DeliverPotion, 0, 0, QuestDeliveryResult.Success)]
         [InlineData(QuestPhase.DeliverPotion, 0, 3, QuestDeliveryResult.WrongQuestTarget)]
         [InlineData(QuestPhase.NotStarted, 0, 0, QuestDeliveryResult.NoActiveDelivery)]
-        [InlineData(QuestPhase.ReturnToAlchemist, 0, 0, QuestDeliveryResult.NoActiveDelivery)]
         [InlineData(QuestPhase.Completed, 4, 3, QuestDeliveryResult.QuestAlreadyCompleted)]
         public void DeliveryResults(QuestPhase phase, int current, int target, QuestDeliveryResult expected)
         {

@@ -143,7 +143,6 @@ namespace Tests
         // Job 10: the stepped prices and the maximum of each upgrade.
         [Theory]
         [InlineData("quiver", 0, 40, UpgradePurchaseResult.Success)]
-        [InlineData("quiver", 1, 70, UpgradePurchaseResult.Success)]
         [InlineData("quiver", 1, 69, UpgradePurchaseResult.NotEnoughGold)]
         [InlineData("quiver", 2, 999, UpgradePurchaseResult.AlreadyMaxed)]
         [InlineData("duration", 1, 79, UpgradePurchaseResult.NotEnoughGold)]

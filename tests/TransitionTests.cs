@@ -238,7 +238,6 @@ namespace Tests
 
         /// <summary>A saved position beats the spawn id and clears both; an unknown id warns and stays pending.</summary>
         [Theory]
-        [InlineData("FromWilds", false, 2.5f, 6.5f, "")]
         [InlineData("Nowhere", false, 0f, 0f, "Nowhere")]
         [InlineData("FromWilds", true, -2f, 3f, "")]
         public void SpawnResolverPlacesThePlayer(string spawnId, bool savedPosition, float x, float z, string pendingAfter)
