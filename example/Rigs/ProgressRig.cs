@@ -22,9 +22,6 @@ namespace Example
         public static readonly Vector3 EliaraDeliveryPosition = new Vector3(-8f, 0f, 0f);
         public static readonly Vector3 RowanDeliveryPosition = new Vector3(8f, 0f, 0f);
 
-        private const float MenuFadeOut = 0.25f;
-        private const float MenuFadeIn = 0.5f;
-
         public static void Build(SceneContext context)
         {
             switch (context.SceneName)
@@ -76,30 +73,14 @@ namespace Example
             });
         }
 
-        /// <summary>The menu's buttons, each wired to the game's calls as a persistent listener would be.</summary>
+        /// <summary>The menu's buttons, each wired to one of the menu controller's calls.</summary>
         private static void MainMenu()
         {
             Canvas canvas = SceneKit.Canvas("MainMenuCanvas");
-            SceneKit.Text(canvas.transform, "Title", "The Last Potion");
-            Button newGame = SceneKit.Button(canvas.transform, "NewGame", "Новая игра");
-            Button continueGame = SceneKit.Button(canvas.transform, "Continue", "Продолжить");
-            Button quit = SceneKit.Button(canvas.transform, "Quit", "Выход");
-
-            newGame.onClick.AddListener(() =>
-            {
-                ProgressManager.EnsureInstance().StartNewGame(GameScenes.Hub);
-                SceneTransitionData.SetTarget(GameScenes.Hub);
-                newGame.StartCoroutine(SceneFadeController.FadeOutAndLoadScene(GameScenes.Loading, MenuFadeOut, MenuFadeIn));
-            });
-            continueGame.onClick.AddListener(() =>
-            {
-                ProgressManager progress = ProgressManager.EnsureInstance();
-                if (!progress.LoadGame() || string.IsNullOrWhiteSpace(progress.LastSceneName)) return;
-                SceneTransitionData.SetTarget(progress.LastSceneName, progress.LastSpawnPointId);
-                if (progress.TryGetLastPlayerPosition(out Vector3 position)) SceneTransitionData.SetTargetPlayerPosition(position);
-                continueGame.StartCoroutine(SceneFadeController.FadeOutAndLoadScene(GameScenes.Loading, MenuFadeOut, MenuFadeIn));
-            });
-            quit.onClick.AddListener(Application.Quit);
+            MainMenuController menu = SceneKit.Add<MainMenuController>(canvas.gameObject);
+            SceneKit.Button(canvas.transform, "NewGame", "Новая игра").onClick.AddListener(menu.StartNewGame);
+            SceneKit.Button(canvas.transform, "Continue", "Продолжить").onClick.AddListener(menu.ContinueFromSave);
+            SceneKit.Button(canvas.transform, "Quit", "Выход").onClick.AddListener(menu.QuitGame);
         }
 
         private static Transform ProgressCanvas()

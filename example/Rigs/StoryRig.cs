@@ -206,30 +206,22 @@ namespace Example
         }
 
         /// <summary>
-        /// The joint battle: the encounter's battle request wakes two slimes, and the last one's death reports the
-        /// battle done (the wiring a scene gives the enemies' death events).
+        /// The joint battle: the encounter's battle request wakes two slimes; the group's defeat trigger reports the
+        /// battle done.
         /// </summary>
         private static void JointBattle(Transform parent, ConsequenceEncounterController controller)
         {
             GameObject group = SceneKit.Node("Joint Battle Enemies", parent);
             GameObject slime = EnemyKit.SlimePrefab();
             Vector3[] spots = { AllyPosition + new Vector3(-3f, 0f, 4f), AllyPosition + new Vector3(3f, 0f, 4f) };
-            int alive = spots.Length;
             foreach (Vector3 spot in spots)
             {
-                GameObject enemy = Object.Instantiate(slime, spot, Quaternion.identity, group.transform);
-                enemy.name = "Joint Battle Slime";
-                enemy.GetComponent<HealthComponent>().OnDeath += _ =>
-                {
-                    alive--;
-                    if (alive == 0)
-                    {
-                        controller.MarkJointBattleCompleted();
-                    }
-                };
+                Object.Instantiate(slime, spot, Quaternion.identity, group.transform).name = "Joint Battle Slime";
             }
 
             group.SetActive(false);
+            EnemyGroupDefeatTrigger defeat = SceneKit.Add<EnemyGroupDefeatTrigger>(group);
+            ((UnityEvent)SceneKit.Get(defeat, "onAllDefeated")).AddListener(controller.MarkJointBattleCompleted);
             ((UnityEvent)SceneKit.Get(controller, "onJointBattleRequested")).AddListener(() => group.SetActive(true));
         }
 
