@@ -108,11 +108,13 @@ namespace Tests
             Assert.True(Vector3.Distance(mage.transform.position, Player.transform.position) > 5f);
         }
 
+        // The rig's no-shooting zone, put between them, is a trigger volume: the bolts cross it.
         [Fact]
         public void TheSkeletonVolleyLeavesAsThreeBoltsThatDoNotHitOneAnother()
         {
             EnemyAIBase warrior = Wilds("Skeleton Warrior");
             Player.transform.position = warrior.transform.position + new Vector3(0f, 0f, -9f);
+            GameObject.Find("Scout Camp No Shooting Zone").transform.position = warrior.transform.position + new Vector3(0f, 1f, -4.5f);
             List<int> hits = PlayerHits();
             int inFlight = 0;
             for (int i = 0; i < 120 && hits.Count == 0; i++)
@@ -173,33 +175,33 @@ namespace Tests
         [Fact]
         public void AHitEnemyStaggersAndTurnsOnItsAttackerThenDiesAndIsRemoved()
         {
-            EnemyAIBase orc = Wilds("Orc Brute");
+            EnemyAIBase slime = Wilds("Slime");
             Player.transform.position = FarAway;
-            for (int i = 0; i < 900 && orc.CurrentState != EnemyAIState.PatrolWaiting; i++)
+            for (int i = 0; i < 900 && slime.CurrentState != EnemyAIState.PatrolWaiting; i++)
             {
                 EngineHost.Step();
             }
 
-            Place(orc.transform.position + new Vector3(0f, 0f, -11f));
-            Assert.Null(orc.Target);
+            Place(slime.transform.position + new Vector3(0f, 0f, -11f));
+            Assert.Null(slime.Target);
 
-            Assert.True(ShootAt(orc));
-            Assert.Equal(EnemyAIState.Hit, orc.CurrentState);
-            Assert.Equal(Player.transform, orc.Target);
-            Assert.Contains("Hit", orc.GetComponent<Animator>().FiredTriggers);
+            Assert.True(ShootAt(slime));
+            Assert.Equal(EnemyAIState.Hit, slime.CurrentState);
+            Assert.Equal(Player.transform, slime.Target);
+            Assert.Contains("Hit", slime.GetComponent<Animator>().FiredTriggers);
 
-            for (int shot = 0; shot < 6 && orc.CurrentState != EnemyAIState.Dead; shot++)
+            for (int shot = 0; shot < 6 && slime.CurrentState != EnemyAIState.Dead; shot++)
             {
-                ShootAt(orc);
+                ShootAt(slime);
             }
 
-            Assert.Equal(EnemyAIState.Dead, orc.CurrentState);
-            Assert.Contains("Death", orc.GetComponent<Animator>().FiredTriggers);
-            Assert.All(orc.GetComponentsInChildren<Collider>(), collider => Assert.False(collider.enabled));
+            Assert.Equal(EnemyAIState.Dead, slime.CurrentState);
+            Assert.Contains("Death", slime.GetComponent<Animator>().FiredTriggers);
+            Assert.All(slime.GetComponentsInChildren<Collider>(), collider => Assert.False(collider.enabled));
             Run(3f);
-            Assert.True(orc != null);
+            Assert.True(slime != null);
             Run(0.6f);
-            Assert.True(orc == null);
+            Assert.True(slime == null);
         }
 
         [Fact]
@@ -300,7 +302,7 @@ namespace Tests
         {
             EnemyAIBase rowan = Wilds("Rowan", "Orc Brute");
             EnemyAIBase orc = Ai("Orc Brute");
-            Player.transform.position = FarAway;
+            Player.AddComponent<CombatTargetIgnore>();
             Meet(rowan, orc, 6f);
             var factions = new List<CombatFaction>();
             orc.GetComponent<HealthComponent>().OnDamaged += info => factions.Add(info.SourceFaction);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Example;
 using TheLastPotion.Progress;
 using TMPro;
@@ -428,6 +429,10 @@ namespace Tests
             Assert.True((float)SceneKit.Get(Camera.main.GetComponent<CameraShakeController>(), "remaining") > 0f);
             Assert.True(RunUntil(() => final.State == FinalShadowEncounterState.FinalBattleStarted, 2f));
             Assert.False(Player.GetComponent<PlayerStoryLock>().IsLocked);
+            // Where the walk-in stopped (x 10.6), the Shadow's arrows (12) cross the encounter's trigger volume to the player.
+            var hits = new List<int>();
+            Player.GetComponent<PlayerHealth>().OnDamaged += amount => hits.Add(amount);
+            Assert.True(RunUntil(() => hits.Contains(12), 8f));
 
             HealthComponent health = shadow.GetComponent<HealthComponent>();
             health.TakeDamage(health.MaxHealth / 2);

@@ -5,7 +5,8 @@ namespace Example
     /// <summary>
     /// Enemies, allies and loot of the Wilds, the combat scene the Hub's exit leads to. The player arrives at the
     /// origin; the camps lie 20 m and more to the north (no patrol comes within a detect radius of the arrival) and
-    /// the chest mimic 20 m to the east; the companions and a wounded scout wait beside the arrival.
+    /// the chest mimic 20 m to the east; the companions start beside the arrival and follow the player; a wounded
+    /// scout waits there.
     /// </summary>
     public static class CombatRig
     {
@@ -56,15 +57,20 @@ namespace Example
             EnemyKit.LootDropper(chest, EnemyKit.Drop(gold, LootPickupType.Gold, 1f, 3, 4), EnemyKit.Drop(potion, LootPickupType.HealingPotion));
 
             Transform companions = SceneKit.Node("Companions").transform;
+            // Each companion's homePoint is where it starts, carried by the camera, which follows the player without
+            // turning: the companion keeps to its side of the player and never walks into the player.
+            Transform follow = context.MainCamera.transform;
 
             GameObject rowan = SceneKit.Node("Rowan", companions, new Vector3(-3f, 0f, -3f));
-            EnemyKit.Character<RowanAllyAI>(rowan, EnemyKit.Controller("Rowan", "AttackClose", "AttackMedium", "Hit", "Knockdown"), 120, CombatFaction.Player);
+            RowanAllyAI rowanAi = EnemyKit.Character<RowanAllyAI>(rowan, EnemyKit.Controller("Rowan", "AttackClose", "AttackMedium", "Hit", "Knockdown"), 120, CombatFaction.Player);
+            SceneKit.Set(rowanAi, "homePoint", SceneKit.Node("Rowan Follow Point", follow, rowan.transform.position).transform);
 
             GameObject eliara = SceneKit.Node("Eliara", companions, new Vector3(3f, 0f, -3f));
             GameObject castPoint = SceneKit.Node("CastPoint", eliara.transform, null);
             castPoint.transform.localPosition = new Vector3(0f, 1.4f, 0.5f);
             EliaraAllyAI eliaraAi = EnemyKit.Character<EliaraAllyAI>(eliara, EnemyKit.Controller("Eliara", "Cast", "Hit", "Knockdown"), 100, CombatFaction.Player);
             SceneKit.Set(eliaraAi, "projectileSpawnPoint", castPoint.transform);
+            SceneKit.Set(eliaraAi, "homePoint", SceneKit.Node("Eliara Follow Point", follow, eliara.transform.position).transform);
             EnemyKit.Attack(eliaraAi, "farAttack").projectilePrefab = EnemyKit.ProjectilePrefab<AllyProjectile>("Eliara Fireball");
 
             // A camp NPC with no AI: its body is kept from being shoved.

@@ -18,6 +18,12 @@ namespace Example
         /// </summary>
         public const int ProjectileLayer = 8;
 
+        /// <summary>
+        /// Unity's built-in "Ignore Raycast" layer. Every trigger volume lies on it and the enemies' and allies'
+        /// target masks leave it out, so their shots pass through the volumes.
+        /// </summary>
+        public const int TriggerLayer = 2;
+
         static EnemyKit()
         {
             LayerMask.SetLayerName(ProjectileLayer, "Projectile");
@@ -129,7 +135,7 @@ namespace Example
             Rigidbody rigidbody = shot.AddComponent<Rigidbody>();
             rigidbody.useGravity = false;
             T projectile = SceneKit.Add<T>(shot);
-            SceneKit.Set(projectile, "targetMask", (LayerMask)~LayerMask.GetMask("Projectile"));
+            SceneKit.Set(projectile, "targetMask", (LayerMask)~LayerMask.GetMask("Projectile", "Ignore Raycast"));
             return projectile;
         }
 
@@ -145,6 +151,7 @@ namespace Example
         public static GameObject PickupPrefab(string name, LootPickupType type, int amount)
         {
             GameObject pickup = SceneKit.Prefab(name);
+            pickup.layer = TriggerLayer;
             SphereCollider trigger = pickup.AddComponent<SphereCollider>();
             trigger.isTrigger = true;
             trigger.radius = 0.9f;

@@ -47,6 +47,7 @@ namespace Example
             else if (sceneName == GameScenes.Wilds)
             {
                 GameObject zone = SceneKit.Node("Scout Camp No Shooting Zone", null, ScoutCampZoneCentre);
+                zone.layer = EnemyKit.TriggerLayer;
                 BoxCollider box = zone.AddComponent<BoxCollider>();
                 box.size = ScoutCampZoneSize;
                 SceneKit.Add<NoShootingZone>(zone);
@@ -107,7 +108,8 @@ namespace Example
             animator.runtimeAnimatorController = PlayerController();
 
             Transform shootPoint = SceneKit.Node("ShootPoint", player.transform).transform;
-            shootPoint.localPosition = new Vector3(0f, 1.1f, 0.75f);
+            // Low enough that the bolt crosses a 0.8 m slime.
+            shootPoint.localPosition = new Vector3(0f, 0.6f, 0.75f);
 
             SceneKit.Add<PlayerInputReader>(player);
             SceneKit.Add<PlayerMovement>(player);

@@ -135,6 +135,7 @@ namespace Example
         private static void SavePoint(TMP_Text prompt)
         {
             GameObject node = SceneKit.Node("SavePoint", null, SavePointPosition);
+            node.layer = EnemyKit.TriggerLayer;
             BoxCollider trigger = node.AddComponent<BoxCollider>();
             trigger.center = new Vector3(0f, 1f, 0f);
             trigger.size = new Vector3(2.5f, 2f, 2.5f);
@@ -188,6 +189,7 @@ namespace Example
 
         private static void Station(GameObject node, UpgradeStationType type)
         {
+            node.layer = EnemyKit.TriggerLayer;
             BoxCollider trigger = node.AddComponent<BoxCollider>();
             trigger.center = new Vector3(0f, 1f, 0f);
             trigger.size = new Vector3(3f, 2f, 3f);

@@ -199,6 +199,7 @@ namespace Example
             JointBattle(root.transform, controller);
 
             GameObject volume = SceneKit.Node("Encounter Trigger", root.transform, ConsequenceCenter + new Vector3(0f, 1f, 0f));
+            volume.layer = EnemyKit.TriggerLayer;
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.size = new Vector3(10f, 3f, 6f);
             SceneKit.Add<EncounterActivationTrigger>(volume);
@@ -291,6 +292,7 @@ namespace Example
             SceneKit.Set(controller, "finalShadowSequence", battle);
 
             GameObject volume = SceneKit.Node("Final Encounter Trigger", root.transform, FinalCenter + new Vector3(0f, 1f, 0f));
+            volume.layer = EnemyKit.TriggerLayer;
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.size = new Vector3(6f, 3f, 10f);
             SceneKit.Add<EncounterActivationTrigger>(volume);

@@ -61,6 +61,7 @@ namespace Example
         private static SceneTransitionTrigger Exit(string name, Vector3 centre, float depth, string targetScene, string spawnPointId, bool requirePress, bool allowShooting)
         {
             GameObject node = SceneKit.Node(name, null, centre);
+            node.layer = EnemyKit.TriggerLayer;
             BoxCollider box = node.AddComponent<BoxCollider>();
             box.size = new Vector3(6f, 2f, depth);
             SceneTransitionTrigger trigger = SceneKit.Add<SceneTransitionTrigger>(node);
