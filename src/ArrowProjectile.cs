@@ -30,13 +30,6 @@ public class ArrowProjectile : ProjectileBase
         launchPosition = transform.position;
     }
 
-    private void Reset()
-    {
-        faction = CombatFaction.Player;
-        destroyOnHit = true;
-        stickOnHit = false;
-    }
-
     public void Launch(
         Transform owner,
         Vector3 direction,
@@ -124,11 +117,7 @@ public class ArrowProjectile : ProjectileBase
         }
         else
         {
-            PlayerHealth playerHealth = damageable as PlayerHealth;
-            if (playerHealth == null || !playerHealth.IsDead)
-            {
-                damageable.TakeDamage(damage);
-            }
+            damageable.TakeDamage(damage);
         }
 
         ApplyKnockback(hitCollider);

@@ -10,11 +10,6 @@ public class PlayerAnimator : MonoBehaviour
     [SerializeField] private Animator animator;
     [SerializeField] private string useItemParameter = "UseItem";
 
-    private void Reset()
-    {
-        animator = GetComponentInChildren<Animator>();
-    }
-
     private void Awake()
     {
         if (animator == null)
@@ -23,7 +18,7 @@ public class PlayerAnimator : MonoBehaviour
         }
     }
 
-    /// <summary>Plays the use-item animation (a Trigger or Bool parameter) when the controller has it.</summary>
+    /// <summary>Plays the use-item animation (a Trigger parameter) when the controller has it.</summary>
     public void PlayUseItemAnimation()
     {
         if (animator == null || animator.runtimeAnimatorController == null || string.IsNullOrWhiteSpace(useItemParameter))
@@ -41,10 +36,6 @@ public class PlayerAnimator : MonoBehaviour
             if (parameter.type == AnimatorControllerParameterType.Trigger)
             {
                 animator.SetTrigger(parameter.nameHash);
-            }
-            else if (parameter.type == AnimatorControllerParameterType.Bool)
-            {
-                animator.SetBool(parameter.nameHash, true);
             }
 
             return;

@@ -39,11 +39,6 @@ public class PlayerMovement : MonoBehaviour
     /// <summary>The last flattened, normalized aim; it stays when the aim is lost.</summary>
     public Vector3 LastAimDirection { get; private set; }
 
-    private void Reset()
-    {
-        ResolveReferences();
-    }
-
     private void Awake()
     {
         ResolveReferences();
