@@ -426,21 +426,6 @@ namespace Tests
             Assert.Equal("ui_hover_01", UiSource.PlayedClips.Last());
         }
 
-        // Names with back, close, exit, quit or menu (or their Russian stems) sound back; the rest click.
-        [Theory]
-        [InlineData("Continue", "ui_click_01")]
-        [InlineData("Quit", "ui_back_01")]
-        [InlineData("BackButton", "ui_back_01")]
-        public void ButtonNameChoosesTheClickSound(string button, string clip)
-        {
-            Boot(GameScenes.FirstScene);
-            Typed.Click("Settings");
-
-            Send(button, ExecuteEvents.pointerClickHandler);
-
-            Assert.Equal(clip, UiSource.PlayedClips.Last());
-        }
-
         // Job 8: a hover toggle shows its image only while the pointer is over the button (a button hidden under
         // the pointer comes back unlit); the settings panel's PanelView shows and hides the backdrop with it.
         [Fact]

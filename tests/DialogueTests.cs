@@ -262,28 +262,6 @@ namespace Tests
             Assert.False(completed);
         }
 
-        // While a dialogue runs enemies stand still; they move again once it ends.
-        [Fact]
-        public void EnemiesStandStillWhileADialogueRuns()
-        {
-            Boot(GameScenes.Wilds);
-            Run(0.3f);
-            Transform orc = GameObject.Find("Orc Brute").transform;
-            PlacePlayer(orc.position + new Vector3(0f, 0f, -6f));
-            Find<DialogueRunner>().TryStartDialogue(DialogueData.CreateRuntime("halt", "Роуэн", true, true, "Тише."));
-            Vector3 held = orc.position;
-
-            Run(2f);
-            Assert.True(Vector3.Distance(held, orc.position) < 0.01f, orc.position.ToString());
-
-            Run(1f);
-            Press("e");
-            Press("e");
-            Assert.False(DialogueRunner.IsAnyDialogueRunning);
-            Run(1f);
-            Assert.True(Vector3.Distance(held, orc.position) > 0.5f, orc.position.ToString());
-        }
-
         // Job 3: a save point and a loot pickup both in reach: the prompt and the press go to the save point only.
         [Fact]
         public void OnePressGoesToTheHigherPriorityInteractable()

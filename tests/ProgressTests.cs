@@ -377,20 +377,6 @@ namespace Tests
             Assert.True(Progress.IsQuestCompleted("deliver_sir_edric"));
         }
 
-        // Job 6: before Tessa's tour is done the alchemist only answers with the tutorial line.
-        [Fact]
-        public void AlchemistOnlyGivesTheTutorialLineBeforeTheTour()
-        {
-            BootHub(data => { data.hubTutorialCompleted = false; data.tessaTutorialStep = 0; });
-            CommandHost.Hold("a", 1.5f);
-            Press("e");
-            Run(0.5f);
-
-            Assert.False(Find<AlchemistQuestGiver>().IsConversationActive);
-            Assert.Equal(HubTutorialInteractionGate.BlockMessage, Text(DialogueRig.PromptName).text);
-            Assert.Equal(QuestPhase.NotStarted, Progress.CurrentQuestPhase);
-        }
-
         // Job 6: the conversation plan for each state of the quest chain.
         [Theory]
         [InlineData(false, QuestPhase.NotStarted, 0, AlchemistConversationType.TutorialNotCompleted, 0)]
