@@ -140,7 +140,10 @@ namespace Example
             EngineHost.Step();
         }
 
-        /// <summary>One line on a named object ("Parent/Child" narrows it): whether it shows, how many active ones bear the name, where, its heading, its opacity, a slider's value, its audio and its text.</summary>
+        /// <summary>
+        /// One line on a named object ("Parent/Child" narrows it): whether it shows, how many active ones bear the
+        /// name, where, its heading, whether its image is on, its opacity, a slider's value, its audio and its text.
+        /// </summary>
         public static string Show(string name)
         {
             Transform found = null;

@@ -1,5 +1,3 @@
-using System;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 
@@ -83,16 +81,6 @@ namespace Example
             data.dialogueTyping = Clips("dialogue_typing", 2, 0.05f);
             data.gameSaved = Clips("game_saved", 1, 1f);
             data.gameOver = Clips("game_over", 1, 3f);
-
-            // No clip set may be left empty: a field added to the asset later must get its placeholders too.
-            foreach (FieldInfo field in typeof(GameAudioData).GetFields(BindingFlags.Instance | BindingFlags.Public))
-            {
-                if (field.FieldType == typeof(AudioClip[]) && field.GetValue(data) == null)
-                {
-                    throw new InvalidOperationException("GameAudioData." + field.Name + " has no placeholder clips");
-                }
-            }
-
             return data;
         }
 

@@ -108,6 +108,15 @@ namespace Example
             return (RectTransform)node.transform;
         }
 
+        /// <summary>Anchors the rect to fill its parent.</summary>
+        public static void Stretch(RectTransform rect)
+        {
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.offsetMin = Vector2.zero;
+            rect.offsetMax = Vector2.zero;
+        }
+
         public static TextMeshProUGUI Text(Transform parent, string name, string text = "")
         {
             var node = new GameObject(name, typeof(RectTransform));

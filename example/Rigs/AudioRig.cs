@@ -4,7 +4,6 @@ using BrataVex.CasualGame;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Audio;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
@@ -13,7 +12,7 @@ namespace Example
     /// <summary>
     /// The audio configuration and the settings screen. The first scene holds the audio bootstrap with the game's
     /// mixer and a "Settings" button that opens the settings screen; each playable scene holds the same screen for
-    /// its pause menu, whose "Settings" button opens it with AudioSettingsController.OpenFrom(the pause panel).
+    /// its pause menu, whose "Settings" button opens it over the pause panel.
     /// </summary>
     public static class AudioRig
     {
@@ -68,25 +67,17 @@ namespace Example
             Button open = HoverButton(entry, "Settings", "Настройки");
 
             AudioSettingsController settings = BuildSettingsScreen(canvas.transform, entry.gameObject);
-            open.onClick.AddListener(() => settings.OpenFrom(entry.gameObject));
+            open.onClick.AddListener(settings.OpenFromConfiguredReturnWindow);
         }
 
         /// <summary>The settings screen the pause menu opens; Back returns to the window that opened it.</summary>
         private static void BuildPauseSettings()
         {
             Canvas canvas = SceneKit.Canvas("PauseSettingsCanvas", 310);
-            AudioSettingsController settings = BuildSettingsScreen(canvas.transform, null);
-
             // The pause menu's "Settings" button opens the screen over the pause panel, as its persistent call would.
-            foreach (PauseMenuController pause in Object.FindObjectsByType<PauseMenuController>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-            {
-                GameObject pausePanel = SceneKit.Get(pause, "pausePanel") as GameObject;
-                Transform open = pausePanel != null ? pausePanel.transform.Find(PauseSettingsButtonName) : null;
-                if (open != null && pause.gameObject.scene == SceneManager.GetActiveScene())
-                {
-                    open.GetComponent<Button>().onClick.AddListener(() => settings.OpenFrom(pausePanel));
-                }
-            }
+            var pausePanel = (GameObject)SceneKit.Get(Object.FindFirstObjectByType<PauseMenuController>(), "pausePanel");
+            AudioSettingsController settings = BuildSettingsScreen(canvas.transform, pausePanel);
+            pausePanel.transform.Find(PauseSettingsButtonName).GetComponent<Button>().onClick.AddListener(settings.OpenFromConfiguredReturnWindow);
         }
 
         private static AudioSettingsController BuildSettingsScreen(Transform canvas, GameObject returnWindow)

@@ -41,7 +41,7 @@ namespace Example
         public static GameObject ShadowBossPrefab()
         {
             GameObject shadow = SceneKit.Prefab("PlayerShadowBoss");
-            GameObject spawnPoint = SceneKit.Node("ProjectileSpawnPoint", shadow.transform, null);
+            GameObject spawnPoint = SceneKit.Node("ProjectileSpawnPoint", shadow.transform);
             spawnPoint.transform.localPosition = new Vector3(0f, 1.3f, 0.5f);
 
             GameObject slime = EnemyKit.SlimePrefab();
@@ -68,7 +68,7 @@ namespace Example
             return shadow;
         }
 
-        public static EnemySummoner.Profile Profile(string id, GameObject prefab, int count)
+        private static EnemySummoner.Profile Profile(string id, GameObject prefab, int count)
         {
             return new EnemySummoner.Profile { id = id, enemies = new[] { Entry(prefab, count) } };
         }

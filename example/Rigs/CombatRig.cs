@@ -41,8 +41,8 @@ namespace Example
             EnemyKit.LootDropper(mage, EnemyKit.Drop(potion, LootPickupType.HealingPotion));
 
             GameObject warrior = SceneKit.Node("Skeleton Warrior", enemies, new Vector3(13f, 0f, 27f));
-            SceneKit.Node("Crossbow_Hand", warrior.transform, null).SetActive(false);
-            SceneKit.Node("Crossbow_Run", warrior.transform, null);
+            SceneKit.Node("Crossbow_Hand", warrior.transform).SetActive(false);
+            SceneKit.Node("Crossbow_Run", warrior.transform);
             SkeletonWarriorAI warriorAi = EnemyKit.Character<SkeletonWarriorAI>(warrior, EnemyKit.Controller("SkeletonWarrior", "Attack", "Hit", "Death"), 50, CombatFaction.Enemy);
             EnemyKit.Attack(warriorAi, "farAttack").projectilePrefab = EnemyKit.ProjectilePrefab<EnemyProjectile>("Skeleton Bolt");
             EnemyKit.LootDropper(warrior, EnemyKit.Drop(arrows, LootPickupType.Arrows, 1f, 1, 2));
@@ -66,7 +66,7 @@ namespace Example
             SceneKit.Set(rowanAi, "homePoint", SceneKit.Node("Rowan Follow Point", follow, rowan.transform.position).transform);
 
             GameObject eliara = SceneKit.Node("Eliara", companions, new Vector3(3f, 0f, -3f));
-            GameObject castPoint = SceneKit.Node("CastPoint", eliara.transform, null);
+            GameObject castPoint = SceneKit.Node("CastPoint", eliara.transform);
             castPoint.transform.localPosition = new Vector3(0f, 1.4f, 0.5f);
             EliaraAllyAI eliaraAi = EnemyKit.Character<EliaraAllyAI>(eliara, EnemyKit.Controller("Eliara", "Cast", "Hit", "Knockdown"), 100, CombatFaction.Player);
             SceneKit.Set(eliaraAi, "projectileSpawnPoint", castPoint.transform);

@@ -9,7 +9,6 @@ namespace Example
         /// <summary>The prompt's name and text as the interactables look for it (LootPickup, the "[E]" scorers).</summary>
         public const string PromptName = "Interactive text";
         public const string PromptText = "Нажмите [E]";
-        private const string PromptCanvasName = "Interaction Prompt Canvas";
 
         public static void Build(SceneContext context)
         {
@@ -50,19 +49,18 @@ namespace Example
 
             GameObject runnerNode = SceneKit.Node("Dialogue Runner");
             DialogueRunner runner = SceneKit.Add<DialogueRunner>(runnerNode);
-            SceneKit.Set(runner, "inputReader", PlayerPart<PlayerInputReader>(context));
-            SceneKit.Set(runner, "playerStoryLock", PlayerPart<PlayerStoryLock>(context));
+            SceneKit.Set(runner, "inputReader", context.Player.GetComponent<PlayerInputReader>());
+            SceneKit.Set(runner, "playerStoryLock", context.Player.GetComponent<PlayerStoryLock>());
             SceneKit.Set(runner, "dialogueUI", dialogueUI);
         }
 
         /// <summary>
         /// The one HUD prompt every interactable hands to InteractionPromptArbiter: hidden until an owner shows it.
-        /// It sits in the HUD where LootPickup looks (under PlayerHUDUI, or a canvas with a "HUD" object).
+        /// It sits in the HUD where LootPickup looks (under PlayerHUDUI).
         /// </summary>
         private static void InteractionPrompt(SceneContext context)
         {
-            Transform parent = PromptParent(context);
-            TextMeshProUGUI prompt = SceneKit.Text(parent, PromptName, PromptText);
+            TextMeshProUGUI prompt = SceneKit.Text(context.Hud.transform, PromptName, PromptText);
             prompt.alignment = TextAlignmentOptions.Center;
             prompt.fontSize = 26f;
             RectTransform rect = prompt.rectTransform;
@@ -81,31 +79,15 @@ namespace Example
         /// </summary>
         public static TMP_Text Prompt(SceneContext context)
         {
-            Transform parent = context.Hud != null ? PromptParent(context) : FindPromptCanvas();
-            Transform prompt = parent != null ? FindDeep(parent, PromptName) : null;
-            return prompt != null ? prompt.GetComponent<TMP_Text>() : null;
+            return context.Hud.transform.Find(PromptName).GetComponent<TMP_Text>();
         }
 
-        private static Transform PromptParent(SceneContext context)
+        /// <summary>A dialogue asset as the designer writes it: an id, a speaker and its lines.</summary>
+        public static DialogueData Dialogue(string id, string speaker, params string[] lines)
         {
-            Canvas hud = context.Hud;
-            if (hud == null)
-            {
-                // No HUD from the player rig: a canvas of its own, named as the HUD lookup expects.
-                hud = SceneKit.Canvas(PromptCanvasName, 10);
-                var gameplay = new GameObject("HUD", typeof(RectTransform));
-                gameplay.transform.SetParent(hud.transform, false);
-                return gameplay.transform;
-            }
-
-            PlayerHUDUI hudUi = hud.GetComponentInChildren<PlayerHUDUI>(true);
-            if (hudUi != null)
-            {
-                return hudUi.transform;
-            }
-
-            Transform gameplayHud = FindDeep(hud.transform, "HUD");
-            return gameplayHud != null ? gameplayHud : hud.transform;
+            DialogueData dialogue = DialogueData.CreateRuntime(id, speaker, true, true, lines);
+            dialogue.name = id;
+            return dialogue;
         }
 
         /// <summary>The pause canvas: the controller and its panel (title, hint, settings button), hidden until Escape.</summary>
@@ -113,10 +95,7 @@ namespace Example
         {
             Canvas canvas = SceneKit.Canvas("Pause Menu Canvas", 300);
             RectTransform panel = SceneKit.Panel(canvas.transform, "Pause Panel", false);
-            panel.anchorMin = Vector2.zero;
-            panel.anchorMax = Vector2.one;
-            panel.offsetMin = Vector2.zero;
-            panel.offsetMax = Vector2.zero;
+            SceneKit.Stretch(panel);
             panel.GetComponent<UnityEngine.UI.Image>().color = new Color(0f, 0f, 0f, 0.7f);
             TextMeshProUGUI title = SceneKit.Text(panel, "Pause Title", "Пауза");
             title.alignment = TextAlignmentOptions.Center;
@@ -129,52 +108,6 @@ namespace Example
 
             PauseMenuController pause = SceneKit.Add<PauseMenuController>(canvas.gameObject);
             SceneKit.Set(pause, "pausePanel", panel.gameObject);
-        }
-
-        private static Transform FindPromptCanvas()
-        {
-            foreach (Canvas canvas in Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-            {
-                if (canvas.name == PromptCanvasName && canvas.gameObject.scene == UnityEngine.SceneManagement.SceneManager.GetActiveScene())
-                {
-                    return canvas.transform;
-                }
-            }
-
-            return null;
-        }
-
-        private static T PlayerPart<T>(SceneContext context) where T : Component
-        {
-            if (context.Player != null)
-            {
-                T part = context.Player.GetComponentInChildren<T>(true);
-                if (part != null)
-                {
-                    return part;
-                }
-            }
-
-            return Object.FindFirstObjectByType<T>();
-        }
-
-        private static Transform FindDeep(Transform root, string name)
-        {
-            if (root.name == name)
-            {
-                return root;
-            }
-
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform found = FindDeep(root.GetChild(i), name);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-
-            return null;
         }
     }
 }

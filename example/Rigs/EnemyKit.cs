@@ -69,7 +69,7 @@ namespace Example
             return SceneKit.Add<T>(root);
         }
 
-        public static GameObject Body(GameObject root, RuntimeAnimatorController controller, int maxHealth,
+        public static void Body(GameObject root, RuntimeAnimatorController controller, int maxHealth,
             CombatFaction faction, float height = 1.8f, float radius = 0.45f)
         {
             Animator animator = root.AddComponent<Animator>();
@@ -92,7 +92,6 @@ namespace Example
             SceneKit.Set(health, "faction", faction);
 
             root.AddComponent<EnemyVisibility>();
-            return root;
         }
 
         /// <summary>A slime as a prefab asset (summons and the wilds' small fry).</summary>
@@ -111,11 +110,10 @@ namespace Example
             return beholder;
         }
 
-        public static BeholderAI Beholder(GameObject root)
+        public static void Beholder(GameObject root)
         {
             BeholderAI ai = Character<BeholderAI>(root, Controller("Beholder", "AttackMedium", "Hit", "Death"), 80, CombatFaction.Enemy, 1.6f, 0.6f);
             Attack(ai, "farAttack").projectilePrefab = ProjectilePrefab<EnemyProjectile>("Beholder Fireball");
-            return ai;
         }
 
         /// <summary>An attack slot of an AI, to set what its preset leaves to the scene (its projectile).</summary>
@@ -175,7 +173,7 @@ namespace Example
             return entry;
         }
 
-        public static EnemyLootDropper LootDropper(GameObject enemy, params object[] drops)
+        public static void LootDropper(GameObject enemy, params object[] drops)
         {
             EnemyLootDropper dropper = SceneKit.Add<EnemyLootDropper>(enemy);
             Array table = Array.CreateInstance(DropEntryType, drops.Length);
@@ -185,7 +183,6 @@ namespace Example
             }
 
             SceneKit.Set(dropper, "drops", table);
-            return dropper;
         }
 
         private static Type DropEntryType => typeof(EnemyLootDropper).GetNestedType("LootDropEntry", BindingFlags.NonPublic);

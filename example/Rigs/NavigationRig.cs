@@ -21,61 +21,29 @@ namespace Example
                 return;
             }
 
-            GroundVisual();
-            MarkQuestTargets(context.SceneName);
+            MarkQuestTargets();
             MarkExits(context.SceneName);
             AddWorldIcons();
             Arrow();
-            if (context.Hud != null)
-            {
-                Minimap(context.Hud);
-            }
-        }
-
-        /// <summary>
-        /// The ground's visible surface, which the minimap photographs: a flat mesh over the top of the ground box
-        /// (its collider has no picture of its own in these scenes).
-        /// </summary>
-        private static void GroundVisual()
-        {
-            GameObject ground = GameObject.Find("Ground");
-            BoxCollider box = ground != null ? ground.GetComponent<BoxCollider>() : null;
-            if (box == null || ground.GetComponent<Renderer>() != null)
-            {
-                return;
-            }
-
-            Vector3 half = box.size * 0.5f;
-            float top = box.center.y + half.y;
-            var surface = new Mesh { name = "Ground Surface" };
-            surface.vertices = new[]
-            {
-                new Vector3(box.center.x - half.x, top, box.center.z - half.z), new Vector3(box.center.x + half.x, top, box.center.z - half.z),
-                new Vector3(box.center.x + half.x, top, box.center.z + half.z), new Vector3(box.center.x - half.x, top, box.center.z + half.z)
-            };
-            ground.AddComponent<MeshFilter>().sharedMesh = surface;
-            ground.AddComponent<MeshRenderer>();
+            Minimap(context.Hud);
         }
 
         /// <summary>
         /// Quest indices whose delivery target stands in that scene, as the scenes hold them: Sir Edric's encounter,
         /// Eliara's and Rowan's delivery points and the final arena are all in Story; the Wilds hold none.
         /// </summary>
-        public static int[] QuestsDeliveredIn(string sceneName)
+        private static int[] QuestsDeliveredIn(string sceneName)
         {
             return sceneName == GameScenes.Story ? new[] { 0, 1, 2, 3 } : new int[0];
         }
 
-        private static void MarkQuestTargets(string sceneName)
+        private static void MarkQuestTargets()
         {
-            if (sceneName == GameScenes.Hub)
+            // The alchemist hands out the quest and takes the report back.
+            foreach (AlchemistQuestGiver alchemist in All<AlchemistQuestGiver>())
             {
-                // The alchemist hands out the quest and takes the report back.
-                foreach (AlchemistQuestGiver alchemist in All<AlchemistQuestGiver>())
-                {
-                    Marker(alchemist.gameObject, "Alchemist", NavigationQuestPhaseMask.NotStarted | NavigationQuestPhaseMask.ReturnToAlchemist,
-                        NavigationPotionRequirement.Any, TargetPriority, null);
-                }
+                Marker(alchemist.gameObject, "Alchemist", NavigationQuestPhaseMask.NotStarted | NavigationQuestPhaseMask.ReturnToAlchemist,
+                    NavigationPotionRequirement.Any, TargetPriority, null);
             }
 
             // Whoever the carried potion is for: an encounter NPC, the final arena, or a plain delivery point.
@@ -97,11 +65,6 @@ namespace Example
 
         private static void DeliveryMarker(GameObject target, int questIndex)
         {
-            if (target.GetComponent<NavigationTargetMarker>() != null)
-            {
-                return;
-            }
-
             Marker(target, target.name, NavigationQuestPhaseMask.DeliverPotion, NavigationPotionRequirement.MustHaveStoryPotion,
                 TargetPriority, new List<int> { questIndex });
         }
@@ -115,11 +78,6 @@ namespace Example
             foreach (SceneTransitionTrigger exit in All<SceneTransitionTrigger>())
             {
                 string target = (string)SceneKit.Get(exit, "targetSceneName");
-                if (exit.GetComponent<NavigationTargetMarker>() != null || string.IsNullOrEmpty(target) || target == sceneName)
-                {
-                    continue;
-                }
-
                 if (target == GameScenes.Hub)
                 {
                     NavigationQuestPhaseMask phases = NavigationQuestPhaseMask.NotStarted | NavigationQuestPhaseMask.ReturnToAlchemist;
@@ -138,7 +96,7 @@ namespace Example
             }
         }
 
-        private static NavigationTargetMarker Marker(GameObject target, string debugName, NavigationQuestPhaseMask phases,
+        private static void Marker(GameObject target, string debugName, NavigationQuestPhaseMask phases,
             NavigationPotionRequirement potion, int priority, List<int> questIndices)
         {
             NavigationTargetMarker marker = SceneKit.Add<NavigationTargetMarker>(target);
@@ -148,7 +106,6 @@ namespace Example
             SceneKit.Set(marker, "priority", priority);
             SceneKit.Set(marker, "debugName", debugName);
             SceneKit.Set(marker, "requireHubTutorialCompleted", true);
-            return marker;
         }
 
         /// <summary>Stations, exits, people and foes show on the minimap.</summary>
@@ -183,22 +140,14 @@ namespace Example
             {
                 bool ally = enemy is AlliedNpcAI;
                 MinimapWorldIcon icon = WorldIcon(enemy.gameObject, ally ? new Color(0.3f, 0.85f, 0.6f) : new Color(0.9f, 0.25f, 0.2f));
-                if (icon != null)
-                {
-                    SceneKit.Set(icon, "useOverrideSize", true);
-                    SceneKit.Set(icon, "overrideSize", new Vector2(12f, 12f));
-                    SceneKit.Set(icon, "clampToEdge", false);
-                }
+                SceneKit.Set(icon, "useOverrideSize", true);
+                SceneKit.Set(icon, "overrideSize", new Vector2(12f, 12f));
+                SceneKit.Set(icon, "clampToEdge", false);
             }
         }
 
         private static MinimapWorldIcon WorldIcon(GameObject target, Color tint)
         {
-            if (target.GetComponent<MinimapWorldIcon>() != null)
-            {
-                return null;
-            }
-
             MinimapWorldIcon icon = SceneKit.Add<MinimapWorldIcon>(target);
             SceneKit.Set(icon, "type", MinimapIconType.Custom);
             SceneKit.Set(icon, "useOverrideTint", true);

@@ -58,7 +58,7 @@ namespace Example
         /// The animator controller of the hero: the crossbow's "Shoot", the use-item
         /// "UseItem" of PlayerAnimator and the story drink "DrinkPotion"; each trigger is also a state.
         /// </summary>
-        public static RuntimeAnimatorController PlayerController()
+        private static RuntimeAnimatorController PlayerController()
         {
             var controller = new RuntimeAnimatorController("Player",
                 new AnimatorControllerParameter("Shoot", AnimatorControllerParameterType.Trigger),
@@ -72,7 +72,7 @@ namespace Example
         }
 
         /// <summary>The crossbow bolt as a prefab asset: ArrowProjectile, a small trigger and a gravity-free body.</summary>
-        public static GameObject ArrowPrefab()
+        private static GameObject ArrowPrefab()
         {
             GameObject arrow = SceneKit.Prefab("Arrow");
             arrow.layer = EnemyKit.ProjectileLayer;

@@ -136,25 +136,25 @@ namespace Example
             AlchemistQuestGiver giver = SceneKit.Add<AlchemistQuestGiver>(node);
             SceneKit.Set(giver, "interactionPromptText", prompt);
             const string speaker = "Зельевар";
-            SceneKit.Set(giver, "tutorialNotCompletedDialogue", Dialogue("alchemist_tutorial", speaker,
+            SceneKit.Set(giver, "tutorialNotCompletedDialogue", DialogueRig.Dialogue("alchemist_tutorial", speaker,
                 "Сначала пройди с Тессой по лагерю, потом приходи за работой."));
-            SceneKit.Set(giver, "firstQuestDialogue", Dialogue("alchemist_first_quest", speaker,
+            SceneKit.Set(giver, "firstQuestDialogue", DialogueRig.Dialogue("alchemist_first_quest", speaker,
                 "Вот зелье для сэра Эдрика.", "Отнеси его, пока не поздно."));
             SceneKit.Set(giver, "waitingForDeliveryDialogues", new[]
             {
-                Dialogue("alchemist_wait_1", speaker, "Сэр Эдрик всё ещё ждёт зелье."),
-                Dialogue("alchemist_wait_2", speaker, "Элиара всё ещё ждёт зелье."),
-                Dialogue("alchemist_wait_3", speaker, "Роуэн всё ещё ждёт зелье."),
-                Dialogue("alchemist_wait_4", speaker, "Последнее зелье ждёт тебя.")
+                DialogueRig.Dialogue("alchemist_wait_1", speaker, "Сэр Эдрик всё ещё ждёт зелье."),
+                DialogueRig.Dialogue("alchemist_wait_2", speaker, "Элиара всё ещё ждёт зелье."),
+                DialogueRig.Dialogue("alchemist_wait_3", speaker, "Роуэн всё ещё ждёт зелье."),
+                DialogueRig.Dialogue("alchemist_wait_4", speaker, "Последнее зелье ждёт тебя.")
             });
             SceneKit.Set(giver, "returnAndNextQuestDialogues", new[]
             {
-                Dialogue("alchemist_return_1", speaker, "Эдрик получил зелье. Вот награда.", "Теперь зелье для Элиары."),
-                Dialogue("alchemist_return_2", speaker, "Элиара получила зелье. Вот награда.", "Теперь зелье для Роуэна."),
-                Dialogue("alchemist_return_3", speaker, "Роуэн получил зелье. Вот награда.", "Осталось последнее зелье.")
+                DialogueRig.Dialogue("alchemist_return_1", speaker, "Эдрик получил зелье. Вот награда.", "Теперь зелье для Элиары."),
+                DialogueRig.Dialogue("alchemist_return_2", speaker, "Элиара получила зелье. Вот награда.", "Теперь зелье для Роуэна."),
+                DialogueRig.Dialogue("alchemist_return_3", speaker, "Роуэн получил зелье. Вот награда.", "Осталось последнее зелье.")
             });
-            SceneKit.Set(giver, "finalQuestTurnInDialogue", Dialogue("alchemist_final", speaker, "Всё кончено. Вот твоя награда."));
-            SceneKit.Set(giver, "allQuestsCompletedDialogue", Dialogue("alchemist_done", speaker, "Работы больше нет."));
+            SceneKit.Set(giver, "finalQuestTurnInDialogue", DialogueRig.Dialogue("alchemist_final", speaker, "Всё кончено. Вот твоя награда."));
+            SceneKit.Set(giver, "allQuestsCompletedDialogue", DialogueRig.Dialogue("alchemist_done", speaker, "Работы больше нет."));
         }
 
         private static void Stations()
@@ -241,24 +241,6 @@ namespace Example
             SceneKit.Set(window, field + "Button", button);
             SceneKit.Set(window, field + "ButtonText", button.GetComponentInChildren<TMP_Text>(true));
             return button;
-        }
-
-        /// <summary>A dialogue asset as the designer writes it: an id, a speaker and its lines.</summary>
-        private static DialogueData Dialogue(string id, string speaker, params string[] texts)
-        {
-            DialogueData data = ScriptableObject.CreateInstance<DialogueData>();
-            data.name = id;
-            SceneKit.Set(data, "dialogueId", id);
-            SceneKit.Set(data, "speakerName", speaker);
-            var lines = new DialogueLine[texts.Length];
-            for (int i = 0; i < texts.Length; i++)
-            {
-                lines[i] = new DialogueLine();
-                SceneKit.Set(lines[i], "text", texts[i]);
-            }
-
-            SceneKit.Set(data, "lines", lines);
-            return data;
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Example
         {
             Canvas canvas = SceneKit.Canvas("Intro Canvas", 10000);
             RectTransform screen = SceneKit.Panel(canvas.transform, "Black Screen");
-            Stretch(screen);
+            SceneKit.Stretch(screen);
             screen.GetComponent<Image>().color = Color.black;
             CanvasGroup group = screen.gameObject.AddComponent<CanvasGroup>();
             TextMeshProUGUI speaker = SceneKit.Text(screen, "Intro Speaker");
@@ -58,7 +58,7 @@ namespace Example
             SceneKit.Set(intro, "blackScreenCanvasGroup", group);
             SceneKit.Set(intro, "speakerText", speaker);
             SceneKit.Set(intro, "messageText", message);
-            SceneKit.Set(intro, "playerStoryLock", PlayerPart<PlayerStoryLock>(context));
+            SceneKit.Set(intro, "playerStoryLock", context.Player.GetComponent<PlayerStoryLock>());
             SceneKit.Set(intro, "tessaHubGuide", tessa);
         }
 
@@ -82,8 +82,8 @@ namespace Example
 
             Transform points = SceneKit.Node("Tessa Tour Points").transform;
             TessaHubGuide guide = SceneKit.Add<TessaHubGuide>(root);
-            SceneKit.Set(guide, "playerInputReader", PlayerPart<PlayerInputReader>(context));
-            SceneKit.Set(guide, "playerStoryLock", PlayerPart<PlayerStoryLock>(context));
+            SceneKit.Set(guide, "playerInputReader", context.Player.GetComponent<PlayerInputReader>());
+            SceneKit.Set(guide, "playerStoryLock", context.Player.GetComponent<PlayerStoryLock>());
             SceneKit.Set(guide, "navMeshAgent", agent);
             SceneKit.Set(guide, "animator", animator);
             SceneKit.Set(guide, "alchemistPoint", Point(points, "Tessa Alchemist Point", AlchemistStop, 180f));
@@ -91,23 +91,20 @@ namespace Example
             SceneKit.Set(guide, "campPoint", Point(points, "Tessa Camp Point", CampStop, 0f));
             SceneKit.Set(guide, "readingPoint", Point(points, "Tessa Reading Point", ReadingSpot, 135f));
             TMP_Text prompt = DialogueRig.Prompt(context);
-            if (prompt != null)
-            {
-                SceneKit.Set(guide, "interactionPromptRoot", prompt.gameObject);
-                SceneKit.Set(guide, "interactionPromptText", prompt);
-            }
+            SceneKit.Set(guide, "interactionPromptRoot", prompt.gameObject);
+            SceneKit.Set(guide, "interactionPromptText", prompt);
 
             const string Speaker = "Тесса";
-            SceneKit.Set(guide, "openingDialogue", Dialogue("tessa_opening", Speaker,
+            SceneKit.Set(guide, "openingDialogue", DialogueRig.Dialogue("tessa_opening", Speaker,
                 "Очнулся? Тебя нашли у дороги едва живым. Я Тесса.",
                 "Пойдём, покажу лагерь. Держись рядом."));
-            SceneKit.Set(guide, "controlsMessage", Dialogue("tessa_controls", "Подсказка",
+            SceneKit.Set(guide, "controlsMessage", DialogueRig.Dialogue("tessa_controls", "Подсказка",
                 "WASD — движение, мышь — прицел, ЛКМ — выстрел, E — взаимодействие, Shift — незаметность, Q — лечебное зелье."));
-            SceneKit.Set(guide, "alchemistPointDialogue", Dialogue("tessa_alchemist", Speaker,
+            SceneKit.Set(guide, "alchemistPointDialogue", DialogueRig.Dialogue("tessa_alchemist", Speaker,
                 "Здесь работает Зельевар. Он даёт задания и платит золотом."));
-            SceneKit.Set(guide, "blacksmithPointDialogue", Dialogue("tessa_blacksmith", Speaker,
+            SceneKit.Set(guide, "blacksmithPointDialogue", DialogueRig.Dialogue("tessa_blacksmith", Speaker,
                 "Кузнец улучшит арбалет и колчан, если есть чем платить."));
-            SceneKit.Set(guide, "campPointDialogue", Dialogue("tessa_camp", Speaker,
+            SceneKit.Set(guide, "campPointDialogue", DialogueRig.Dialogue("tessa_camp", Speaker,
                 "А это лагерь: здесь можно сохраниться и отдохнуть. Дальше сам — я буду за книгами."));
             return guide;
         }
@@ -141,7 +138,7 @@ namespace Example
         /// Sir Edric's encounter (quest 0 of the progress rig's sequence): the ally as a child of its own, the
         /// joint-battle slimes, the drink, the transformation into the consequence boss and the entry volume.
         /// </summary>
-        private static ConsequenceEncounterController ConsequenceEncounter(SceneContext context, BossEncounterPresentation presentation)
+        private static void ConsequenceEncounter(SceneContext context, BossEncounterPresentation presentation)
         {
             GameObject root = SceneKit.Node("SirEdric Encounter", null, ConsequenceCenter);
 
@@ -154,7 +151,7 @@ namespace Example
 
             GameObject boss = BossRig.ConsequenceBoss("Twisted Knight", AllyPosition + new Vector3(0f, 0f, 3f), root.transform);
             ParticleSystem fog = Particles("Transformation Fog", root.transform, AllyPosition);
-            CameraShakeController shake = context.MainCamera != null ? context.MainCamera.GetComponent<CameraShakeController>() : null;
+            CameraShakeController shake = context.MainCamera.GetComponent<CameraShakeController>();
 
             PotionDrinkSequenceController drink = SceneKit.Add<PotionDrinkSequenceController>(root);
             SceneKit.Set(drink, "animator", ally.GetComponent<Animator>());
@@ -175,25 +172,21 @@ namespace Example
             ConsequenceEncounterController controller = SceneKit.Add<ConsequenceEncounterController>(root);
             SceneKit.Set(transformation, "encounterController", controller);
             SceneKit.Set(controller, "questIndex", 0);
-            SceneKit.Set(controller, "potionInventory", PlayerPart<StoryPotionInventory>(context));
-            SceneKit.Set(controller, "playerInputReader", PlayerPart<PlayerInputReader>(context));
+            SceneKit.Set(controller, "potionInventory", context.Player.GetComponent<StoryPotionInventory>());
+            SceneKit.Set(controller, "playerInputReader", context.Player.GetComponent<PlayerInputReader>());
             SceneKit.Set(controller, "npcDrinkSequence", drink);
             SceneKit.Set(controller, "transformationSequence", transformation);
             SceneKit.Set(controller, "interactionCenter", ally.transform);
             SceneKit.Set(controller, "interactionRadius", 2.5f);
-            TMP_Text prompt = DialogueRig.Prompt(context);
-            if (prompt != null)
-            {
-                SceneKit.Set(controller, "interactionPromptText", prompt);
-            }
+            SceneKit.Set(controller, "interactionPromptText", DialogueRig.Prompt(context));
 
             const string Edric = "Сэр Эдрик";
-            SceneKit.Set(controller, "introDialogue", Dialogue("edric_intro", Edric,
+            SceneKit.Set(controller, "introDialogue", DialogueRig.Dialogue("edric_intro", Edric,
                 "Ты от Зельевара? Вовремя — слизни лезут со всех сторон.",
                 "Зелье потом. Сначала бой!"));
-            SceneKit.Set(controller, "afterBattleDialogue", Dialogue("edric_after_battle", Edric,
+            SceneKit.Set(controller, "afterBattleDialogue", DialogueRig.Dialogue("edric_after_battle", Edric,
                 "Отбились. Давай зелье, раны горят."));
-            SceneKit.Set(controller, "warningDialogue", Dialogue("edric_warning", Edric,
+            SceneKit.Set(controller, "warningDialogue", DialogueRig.Dialogue("edric_warning", Edric,
                 "Что-то не так... Внутри всё горит... Беги!"));
 
             JointBattle(root.transform, controller);
@@ -203,7 +196,6 @@ namespace Example
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.size = new Vector3(10f, 3f, 6f);
             SceneKit.Add<EncounterActivationTrigger>(volume);
-            return controller;
         }
 
         /// <summary>
@@ -227,7 +219,7 @@ namespace Example
         }
 
         /// <summary>The final lead-in and the shadow battle (the last quest of the sequence).</summary>
-        private static FinalShadowEncounterController FinalEncounter(SceneContext context, BossEncounterPresentation presentation)
+        private static void FinalEncounter(SceneContext context, BossEncounterPresentation presentation)
         {
             GameObject root = SceneKit.Node("Final Shadow Encounter", null, FinalCenter);
             Canvas canvas = SceneKit.Canvas("Ending Canvas", 400);
@@ -235,7 +227,7 @@ namespace Example
             potionPrompt.alignment = TextAlignmentOptions.Center;
             potionPrompt.gameObject.SetActive(false);
             RectTransform endingPanel = SceneKit.Panel(canvas.transform, "Ending Panel", false);
-            Stretch(endingPanel);
+            SceneKit.Stretch(endingPanel);
             endingPanel.GetComponent<Image>().color = Color.black;
             TextMeshProUGUI endingText = SceneKit.Text(endingPanel, "Ending Text");
             endingText.alignment = TextAlignmentOptions.Center;
@@ -248,27 +240,27 @@ namespace Example
             Transform spawnPoint = SceneKit.Node("Shadow Spawn Point", root.transform, ShadowSpawn).transform;
             GameObject fog = SceneKit.Node("Final Fog", root.transform, ShadowSpawn);
             fog.AddComponent<ParticleSystem>();
-            CameraShakeController shake = context.MainCamera != null ? context.MainCamera.GetComponent<CameraShakeController>() : null;
+            CameraShakeController shake = context.MainCamera.GetComponent<CameraShakeController>();
 
             FinalShadowEncounterController controller = SceneKit.Add<FinalShadowEncounterController>(root);
             SceneKit.Set(controller, "questIndex", 3);
-            SceneKit.Set(controller, "unknownVoiceDialogue", Dialogue("final_unknown_voice", "Неизвестный голос",
+            SceneKit.Set(controller, "unknownVoiceDialogue", DialogueRig.Dialogue("final_unknown_voice", "Неизвестный голос",
                 "Ты принёс последнее зелье. Зелье отражения.",
                 "Я залечил твои раны. Пришло время платить.",
                 "Выпей — и увидишь, кем ты стал."));
-            SceneKit.Set(controller, "potionInventory", PlayerPart<StoryPotionInventory>(context));
+            SceneKit.Set(controller, "potionInventory", context.Player.GetComponent<StoryPotionInventory>());
             SceneKit.Set(controller, "playerDrinkSequence", PlayerDrinkSequence(context));
-            SceneKit.Set(controller, "playerInputReader", PlayerPart<PlayerInputReader>(context));
-            SceneKit.Set(controller, "playerStoryLock", PlayerPart<PlayerStoryLock>(context));
+            SceneKit.Set(controller, "playerInputReader", context.Player.GetComponent<PlayerInputReader>());
+            SceneKit.Set(controller, "playerStoryLock", context.Player.GetComponent<PlayerStoryLock>());
             SceneKit.Set(controller, "finalPotionPromptRoot", potionPrompt.gameObject);
             SceneKit.Set(controller, "finalPotionPromptText", potionPrompt);
             SceneKit.Set(controller, "fogObject", fog);
 
             FinalShadowBattleSequence battle = SceneKit.Add<FinalShadowBattleSequence>(root);
             SceneKit.Set(battle, "encounterController", controller);
-            SceneKit.Set(battle, "playerStoryLock", PlayerPart<PlayerStoryLock>(context));
-            SceneKit.Set(battle, "playerHealth", PlayerPart<PlayerHealth>(context));
-            SceneKit.Set(battle, "playerTransform", context.Player != null ? context.Player.transform : null);
+            SceneKit.Set(battle, "playerStoryLock", context.Player.GetComponent<PlayerStoryLock>());
+            SceneKit.Set(battle, "playerHealth", context.Player.GetComponent<PlayerHealth>());
+            SceneKit.Set(battle, "playerTransform", context.Player.transform);
             SceneKit.Set(battle, "playerShadowRoot", shadow);
             SceneKit.Set(battle, "shadowSpawnPoint", spawnPoint);
             SceneKit.Set(battle, "playerShadowBossAi", shadow.GetComponent<PlayerShadowBossAI>());
@@ -288,39 +280,17 @@ namespace Example
             BoxCollider box = volume.AddComponent<BoxCollider>();
             box.size = new Vector3(6f, 3f, 10f);
             SceneKit.Add<EncounterActivationTrigger>(volume);
-            return controller;
         }
 
         /// <summary>
         /// The hero's own drink for the reflection potion, with the golden aura both final scripts look for by
-        /// name under the player; the player rig's when it has one.
+        /// name under the player.
         /// </summary>
         private static PotionDrinkSequenceController PlayerDrinkSequence(SceneContext context)
         {
-            if (context.Player == null)
-            {
-                return null;
-            }
-
-            PotionDrinkSequenceController drink = context.Player.GetComponent<PotionDrinkSequenceController>();
-            if (drink == null)
-            {
-                drink = SceneKit.Add<PotionDrinkSequenceController>(context.Player);
-            }
-
-            if (context.Player.transform.Find("Gold aura") == null)
-            {
-                Particles("Gold aura", context.Player.transform, context.Player.transform.position + Vector3.up);
-            }
-
+            PotionDrinkSequenceController drink = SceneKit.Add<PotionDrinkSequenceController>(context.Player);
+            Particles("Gold aura", context.Player.transform, context.Player.transform.position + Vector3.up);
             return drink;
-        }
-
-        private static DialogueData Dialogue(string id, string speaker, params string[] lines)
-        {
-            DialogueData dialogue = DialogueData.CreateRuntime(id, speaker, true, true, lines);
-            dialogue.name = id;
-            return dialogue;
         }
 
         private static Transform Point(Transform parent, string name, Vector3 position, float yaw)
@@ -339,17 +309,5 @@ namespace Example
             return particles;
         }
 
-        private static void Stretch(RectTransform rect)
-        {
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.offsetMin = Vector2.zero;
-            rect.offsetMax = Vector2.zero;
-        }
-
-        private static T PlayerPart<T>(SceneContext context) where T : Component
-        {
-            return context.Player != null ? context.Player.GetComponentInChildren<T>(true) : null;
-        }
     }
 }

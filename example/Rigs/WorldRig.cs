@@ -17,6 +17,14 @@ namespace Example
             GameObject ground = SceneKit.Node("Ground", null, new Vector3(0f, -0.5f, 0f));
             BoxCollider box = ground.AddComponent<BoxCollider>();
             box.size = new Vector3(200f, 1f, 200f);
+            // Its visible surface, which the minimap photographs: a flat mesh over the top of the box.
+            var surface = new Mesh { name = "Ground Surface" };
+            surface.vertices = new[]
+            {
+                new Vector3(-100f, 0.5f, -100f), new Vector3(100f, 0.5f, -100f), new Vector3(100f, 0.5f, 100f), new Vector3(-100f, 0.5f, 100f)
+            };
+            ground.AddComponent<MeshFilter>().sharedMesh = surface;
+            ground.AddComponent<MeshRenderer>();
 
             if (context.SceneName == GameScenes.Wilds)
             {
