@@ -21,7 +21,6 @@ namespace UnityEngine
         private MinMaxGradient trailsColorOverLifetime = new MinMaxGradient(Color.white);
 
         [NonSerialized] private bool playing;
-        [NonSerialized] private bool emitting;
         [NonSerialized] private float systemTime;
 
         public bool isPlaying => playing;
@@ -50,7 +49,6 @@ namespace UnityEngine
                 }
 
                 system.playing = true;
-                system.emitting = true;
             }
         }
 
@@ -63,7 +61,6 @@ namespace UnityEngine
             foreach (ParticleSystem system in Targets(withChildren))
             {
                 system.playing = false;
-                system.emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear)
                 {
                     system.systemTime = 0f;
@@ -91,7 +88,7 @@ namespace UnityEngine
             }
         }
 
-        // A system that does not loop stops emitting after its duration and is over once the last particle has lived out.
+        // A system that does not loop is over once its duration has passed and the last particle has lived out.
         internal static void UpdateAll(float deltaTime)
         {
             foreach (ParticleSystem system in FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None))
@@ -112,12 +109,7 @@ namespace UnityEngine
                 else if (system.systemTime >= system.duration + system.startLifetime)
                 {
                     system.playing = false;
-                    system.emitting = false;
                     system.systemTime = system.duration;
-                }
-                else if (system.systemTime >= system.duration)
-                {
-                    system.emitting = false;
                 }
             }
         }
