@@ -745,9 +745,9 @@ public sealed class ConsequenceEncounterController : MonoBehaviour
 
     private void HandlePlayerDeath()
     {
-        // Death after completion is ignored so a finished encounter is not reported as
-        // interrupted.
-        if (State != ConsequenceEncounterState.Completed)
+        // Death before activation or after completion is ignored, so an encounter that has not
+        // begun can still start and a finished one is not reported as interrupted.
+        if (State != ConsequenceEncounterState.Awaiting && State != ConsequenceEncounterState.Completed)
         {
             InterruptEncounter();
         }

@@ -208,6 +208,9 @@ public sealed class FinalShadowEncounterController : MonoBehaviour
         if (fogObject != null)
             fogObject.SetActive(false);
 
+        SetArenaBlockers(false);
+        HideFinalPotionPrompt();
+
         // Lock release runs before the state change so Interrupted listeners see a free player.
         ReleasePlayerLockIfNeeded();
         SetState(FinalShadowEncounterState.Interrupted);
@@ -310,8 +313,7 @@ public sealed class FinalShadowEncounterController : MonoBehaviour
         while (!WasInteractPressed())
             yield return null;
 
-        // Only reached when interact was pressed, so an interrupt during the wait leaves the
-        // prompt object active.
+        // An interrupt during the wait hides the prompt in InterruptEncounter instead.
         HideFinalPotionPrompt();
     }
 
@@ -645,9 +647,10 @@ public sealed class FinalShadowEncounterController : MonoBehaviour
 
     private void HandlePlayerDeath()
     {
-        // Death before the battle starts interrupts the encounter; during or after the battle it
-        // is left to other handlers.
-        if (State != FinalShadowEncounterState.FinalBattleStarted
+        // Death between activation and the battle interrupts the encounter; before activation
+        // nothing has begun, and during or after the battle it is left to other handlers.
+        if (State != FinalShadowEncounterState.Available
+            && State != FinalShadowEncounterState.FinalBattleStarted
             && State != FinalShadowEncounterState.FinalBossDefeated
             && State != FinalShadowEncounterState.EndingRequested)
         {

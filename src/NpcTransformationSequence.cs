@@ -167,8 +167,17 @@ public sealed class NpcTransformationSequence : MonoBehaviour
         // is later reactivated.
         DisableAllyColliders();
 
-        if (allyRoot != null)
+        // A root that holds this component would stop this routine if deactivated, so such an
+        // ally is hidden by turning off its shown renderers instead.
+        if (allyRoot != null && transform.IsChildOf(allyRoot.transform))
+        {
+            foreach (Renderer allyRenderer in allyRoot.GetComponentsInChildren<Renderer>())
+                allyRenderer.enabled = false;
+        }
+        else if (allyRoot != null)
+        {
             allyRoot.SetActive(false);
+        }
 
         if (enemyRevealDelay > 0f)
             yield return new WaitForSeconds(enemyRevealDelay);

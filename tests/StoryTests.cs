@@ -300,6 +300,23 @@ namespace Tests
             Assert.False(encounter.transform.Find("Twisted Knight").gameObject.activeSelf);
         }
 
+        [Fact]
+        public void AnAllyRootHoldingTheSequenceStillRevealsTheBossAndStartsTheFight()
+        {
+            ConsequenceEncounterController encounter = BootConsequence();
+            NpcTransformationSequence transformation = encounter.GetComponent<NpcTransformationSequence>();
+            SceneKit.Set(transformation, "allyRoot", transformation.gameObject);
+            DriveToWaitingForPotion(encounter);
+            PutPlayerAt(GameObject.Find("Sir Edric").transform.position + new Vector3(1.5f, 0f, 0f));
+            Press("e");
+            Assert.True(RunUntil(() => encounter.State == ConsequenceEncounterState.WarningDialogue, 5f));
+            FinishDialogue(SceneRunner);
+
+            Assert.True(RunUntil(() => encounter.State == ConsequenceEncounterState.FightingConsequence, 5f));
+            Assert.True(encounter.transform.Find("Twisted Knight").gameObject.activeSelf);
+            Assert.True(transformation.gameObject.activeSelf);
+        }
+
         // ---- the trigger's rules ----
 
         [Theory]
@@ -325,6 +342,28 @@ namespace Tests
             Run(0.3f);
 
             Assert.Equal(starts, encounter.State != ConsequenceEncounterState.Awaiting);
+        }
+
+        [Fact]
+        public void ADeathAfterVisitingTheVolumeBeforeTheQuestLeavesTheEncounterToStartLater()
+        {
+            Boot(GameScenes.FirstScene);
+            ProgressManager.EnsureInstance().MarkHubTutorialCompleted();
+            Assert.True(ProgressManager.Instance.SaveGame(false));
+            Restart(GameScenes.Story);
+            var encounter = Find<ConsequenceEncounterController>();
+            PutPlayerAt(StoryRig.ConsequenceCenter);
+            PutPlayerAt(Vector3.zero);
+
+            PlayerHealth health = Player.GetComponent<PlayerHealth>();
+            health.TakeDamage(100000);
+            Run(0.1f);
+            Assert.Equal(ConsequenceEncounterState.Awaiting, encounter.State);
+
+            health.Respawn();
+            ProgressManager.Instance.ProcessAlchemistInteraction();
+            PutPlayerAt(StoryRig.ConsequenceCenter);
+            Assert.NotEqual(ConsequenceEncounterState.Awaiting, encounter.State);
         }
 
         [Fact]
@@ -389,12 +428,17 @@ namespace Tests
         public void ThePlayersDeathBeforeTheBattleInterruptsTheLeadInAndFreesThePlayer()
         {
             FinalShadowEncounterController final = BootFinal();
+            GameObject blocker = new GameObject("Arena Blocker");
+            blocker.SetActive(false);
+            SceneKit.Set(final, "arenaBlockers", new[] { blocker });
             WalkInto("d", () => final.State != FinalShadowEncounterState.Available);
+            Assert.True(blocker.activeSelf);
 
             Player.GetComponent<PlayerHealth>().TakeDamage(100000);
             Run(0.1f);
 
             Assert.Equal(FinalShadowEncounterState.Interrupted, final.State);
+            Assert.False(blocker.activeSelf);
             Assert.False(SceneRunner().IsRunning);
             Assert.False(Player.GetComponent<PlayerStoryLock>().IsLocked);
             Assert.False(final.TryActivateFromTrigger(Player));
@@ -412,6 +456,9 @@ namespace Tests
 
             Assert.Equal(FinalShadowEncounterState.Available, final.State);
             Assert.False(Player.GetComponent<PlayerStoryLock>().IsLocked);
+            Player.GetComponent<PlayerHealth>().TakeDamage(100000);
+            Run(0.1f);
+            Assert.Equal(FinalShadowEncounterState.Available, final.State);
         }
 
         // ---- job 6: the final battle and the ending ----
