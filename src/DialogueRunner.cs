@@ -102,6 +102,9 @@ public sealed class DialogueRunner : MonoBehaviour
         // Interrupted fires only if something was actually active, so a StopDialogue on an idle
         // runner, such as from OnDisable, raises no event.
         bool wasActive = dialogueRoutine != null || CurrentDialogue != null || lockApplied;
+        // Like started and completed, interrupted reaches the global listeners only when this
+        // dialogue was started with global events.
+        bool shouldInvokeGlobalInterrupted = invokeGlobalEventsForCurrentDialogue;
 
         if (dialogueRoutine != null)
         {
@@ -123,7 +126,7 @@ public sealed class DialogueRunner : MonoBehaviour
 
         completionCallback = null;
 
-        if (wasActive)
+        if (wasActive && shouldInvokeGlobalInterrupted)
         {
             onDialogueInterrupted?.Invoke();
         }
@@ -208,14 +211,15 @@ public sealed class DialogueRunner : MonoBehaviour
             dialogueUI.HideDialogue();
         }
 
+        // The callback is taken and cleared before the completed event and its call, so a listener
+        // or callback that starts a new dialogue keeps that dialogue's callback and this one still
+        // gets called.
+        Action completed = completionCallback;
+        completionCallback = null;
         if (shouldInvokeGlobalCompleted)
         {
             onDialogueCompleted?.Invoke();
         }
-        // The callback is cleared before it is called, so a callback that starts a new dialogue
-        // keeps its own callback instead of having it wiped afterwards.
-        Action completed = completionCallback;
-        completionCallback = null;
         completed?.Invoke();
     }
 

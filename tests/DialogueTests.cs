@@ -262,6 +262,34 @@ namespace Tests
             Assert.False(completed);
         }
 
+        // A completed-event listener that starts another dialogue: the finished one's callback still runs, the new one's
+        // waits for its own end.
+        [Fact]
+        public void CompletedListenerStartingADialogueKeepsEachCallback()
+        {
+            BootHub();
+            DialogueRunner runner = Find<DialogueRunner>();
+            var calls = new List<string>();
+            bool chained = false;
+            ((UnityEngine.Events.UnityEvent)SceneKit.Get(runner, "onDialogueCompleted")).AddListener(() =>
+            {
+                if (!chained)
+                {
+                    chained = true;
+                    runner.TryStartDialogue(DialogueData.CreateRuntime("b", "Кузнец", true, true, "Моя очередь."), () => calls.Add("b"));
+                }
+            });
+            Assert.True(runner.TryStartDialogue(DialogueData.CreateRuntime("a", "Тесса", true, true, "Ещё рано."), () => calls.Add("a")));
+
+            Run(1.5f);
+            Press("e");
+            Assert.Equal(new[] { "a" }, calls);
+            Assert.Equal("b", runner.CurrentDialogue.DialogueId);
+            Run(1.5f);
+            Press("e");
+            Assert.Equal(new[] { "a", "b" }, calls);
+        }
+
         // Job 3: a save point and a loot pickup both in reach: the prompt and the press go to the save point only.
         [Fact]
         public void OnePressGoesToTheHigherPriorityInteractable()
