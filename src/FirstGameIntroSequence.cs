@@ -104,9 +104,10 @@ public sealed class FirstGameIntroSequence : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs every frame while the intro is active, after other scripts' Update. Any source that
-    /// another script starts or re-levels during the intro is forced back to the intro multiplier.
-    /// A source first seen here is tracked with the volume it has at that moment as its original.
+    /// Runs every frame while the intro is active, after other scripts' Update. Once the fade to
+    /// the intro level has ended, any source that another script starts or re-levels during the
+    /// intro is forced back to the intro multiplier. A source first seen here is tracked with the
+    /// volume it has at that moment as its original.
     /// </summary>
     private void LateUpdate()
     {
@@ -116,7 +117,11 @@ public sealed class FirstGameIntroSequence : MonoBehaviour
         }
 
         TrackOtherAudioSources();
-        ApplyAudioMultiplier(introOtherAudioMultiplier);
+        // While the fade runs it sets the volumes itself, so its duration is kept.
+        if (audioFadeRoutine == null)
+        {
+            ApplyAudioMultiplier(introOtherAudioMultiplier);
+        }
     }
 
     private IEnumerator IntroRoutine()

@@ -105,6 +105,7 @@ public sealed class PotionDrinkSequenceController : MonoBehaviour
         IsDrinking = false;
         StopFailSafe();
         ReleaseLockIfNeeded();
+        ClearDrinkBool();
         SetPotionVisible(false);
         SetWeaponVisible(true);
         StopPotionEffect();
@@ -130,11 +131,24 @@ public sealed class PotionDrinkSequenceController : MonoBehaviour
                 return;
             }
 
-            // A Bool parameter of the same name is only ever set true here.
+            // A Bool parameter of the same name is set true here and cleared by ClearDrinkBool
+            // when the drink completes or is interrupted.
             if (parameter.type == AnimatorControllerParameterType.Bool)
                 animator.SetBool(drinkTrigger, true);
 
             return;
+        }
+    }
+
+    void ClearDrinkBool()
+    {
+        if (animator == null || string.IsNullOrWhiteSpace(drinkTrigger))
+            return;
+
+        foreach (AnimatorControllerParameter parameter in animator.parameters)
+        {
+            if (parameter.name == drinkTrigger && parameter.type == AnimatorControllerParameterType.Bool)
+                animator.SetBool(drinkTrigger, false);
         }
     }
 
@@ -153,6 +167,7 @@ public sealed class PotionDrinkSequenceController : MonoBehaviour
         IsDrinking = false;
         StopFailSafe();
         ReleaseLockIfNeeded();
+        ClearDrinkBool();
         SetPotionVisible(false);
         SetWeaponVisible(true);
         StopPotionEffect();

@@ -1372,13 +1372,32 @@ public sealed class TessaHubGuide : MonoBehaviour
         }
     }
 
+    private void OnEnable()
+    {
+        // A dialogue routine stopped by OnDisable starts again from its first dialogue.
+        if (activeRoutine == null && State == TessaGuideState.OpeningDialogue)
+        {
+            activeRoutine = StartCoroutine(OpeningSequenceRoutine());
+        }
+        else if (activeRoutine == null && State == TessaGuideState.TourPointDialogue)
+        {
+            activeRoutine = StartCoroutine(TourPointDialogueRoutine(tourDialogues[currentTourPointIndex]));
+        }
+    }
+
     private void OnDisable()
     {
         HidePrompt();
         InteractionInputArbiter.ClearOwner(this);
         // The routine is stopped on disable; activeRoutine is cleared with it so HandleArrival can
-        // start a new one after re-enabling.
+        // start a new one after re-enabling, and OnEnable restarts a stopped dialogue routine.
         StopActiveRoutine();
+        // Her dialogue is stopped with its routine, so the restarted routine can show it again.
+        if (dialogueRunner != null &&
+            (State == TessaGuideState.OpeningDialogue || State == TessaGuideState.TourPointDialogue))
+        {
+            dialogueRunner.StopDialogue();
+        }
     }
 
     private void OnDrawGizmosSelected()

@@ -241,16 +241,18 @@ namespace TheLastPotion.Progress
         conversationActive = true;
         HidePrompt();
         SetTalking(true);
-        onConversationStarted?.Invoke();
 
         bool started = dialogueRunner.TryStartDialogue(dialogue, () => CompleteConversation(plan));
-        // On a refused start the flags are rolled back, but onConversationStarted has already
-        // fired with no matching finished event.
+        // On a refused start the flags are rolled back and onConversationStarted is not raised,
+        // since no finished event would follow it.
         if (!started)
         {
             conversationActive = false;
             SetTalking(false);
+            return;
         }
+
+        onConversationStarted?.Invoke();
     }
 
     private bool IsInteractionConfiguredForCurrentState()
