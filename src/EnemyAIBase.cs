@@ -190,6 +190,28 @@ public abstract class EnemyAIBase : MonoBehaviour
         UnsubscribeAnimationEventRelay();
         CancelPatrolWait();
 
+        // Deactivation ends the attack and hit coroutines, so their handles and states end here
+        // too; otherwise TickAI would wait on them forever after the enemy is enabled again.
+        if (attackRoutine != null)
+        {
+            StopCoroutine(attackRoutine);
+            attackRoutine = null;
+        }
+
+        if (hitRoutine != null)
+        {
+            StopCoroutine(hitRoutine);
+            hitRoutine = null;
+        }
+
+        activeAttack = null;
+        attackDamageApplied = false;
+
+        if (state == EnemyAIState.Attack || state == EnemyAIState.Hit)
+        {
+            state = EnemyAIState.Idle;
+        }
+
         if (health != null)
         {
             health.OnDamaged -= HandleDamaged;

@@ -88,6 +88,29 @@ namespace Tests
             Assert.InRange(hits.Count, attacks - 1, attacks);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnEnemySwitchedOffMidAttackOrStaggerFightsOnWhenSwitchedBackOn(bool staggered)
+        {
+            EnemyAIBase orc = Wilds("Orc Brute");
+            Player.transform.position = orc.transform.position + new Vector3(0f, 0f, -1.5f);
+            Assert.True(EngineHost.RunUntil(() => orc.IsPerformingAttack, 3f));
+            if (staggered)
+            {
+                orc.GetComponent<HealthComponent>().TakeDamage(1);
+                Assert.Equal(EnemyAIState.Hit, orc.CurrentState);
+            }
+
+            orc.gameObject.SetActive(false);
+            EngineHost.Step();
+            orc.gameObject.SetActive(true);
+            List<int> hits = PlayerHits();
+            Run(3f);
+
+            Assert.NotEmpty(hits);
+        }
+
         [Fact]
         public void ARangedEnemyKeepsItsDistanceAndItsProjectileHurtsThePlayerAndIsDestroyed()
         {
