@@ -15,7 +15,7 @@ public class EnemyVisibility : MonoBehaviour
     [SerializeField][Min(0f)] private float stealthRevealDistance=0.8f;
 
     [Header("Line Of Sight")]
-    [SerializeField] private bool requireLineOfSight;
+    [SerializeField] private bool requireLineOfSight=true;
     [SerializeField] private LayerMask obstacleMask;
     [SerializeField] private float eyeHeight=1.2f;
     [SerializeField] private float targetBodyHeight=1f;
@@ -71,7 +71,7 @@ public class EnemyVisibility : MonoBehaviour
             return false;
         }
 
-        return HasLineOfSight(observer,target);
+        return !requireLineOfSight || HasLineOfSight(observer,target);
     }
 
     /// <summary>

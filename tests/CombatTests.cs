@@ -55,12 +55,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false, true)]
-        [InlineData(true, false)]
-        public void AWallBetweenHidesThePlayerFromAnEnemyThatWouldSeeIt(bool wall, bool noticed)
+        [InlineData(false, true, true)]
+        [InlineData(true, true, false)]
+        [InlineData(true, false, true)]
+        public void AWallBetweenHidesThePlayerFromAnEnemyThatWouldSeeIt(bool wall, bool sightNeeded, bool noticed)
         {
             EnemyAIBase orc = Wilds("Orc Brute");
             Hold(orc);
+            SceneKit.Set(orc.GetComponent<EnemyVisibility>(), "requireLineOfSight", sightNeeded);
             Vector3 at = orc.transform.position;
             Player.transform.position = at + new Vector3(0f, 0f, -6f);
             if (wall)
