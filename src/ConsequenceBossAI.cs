@@ -236,6 +236,10 @@ public class ConsequenceBossAI : EnemyHybridAI
             observedPlayerHealth = null;
         }
 
+        // Deactivation ends the summon coroutine before it can clear the flag, which would freeze
+        // the boss for good once it is enabled again.
+        isSummoning = false;
+
         base.OnDisable();
     }
 

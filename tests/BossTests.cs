@@ -202,6 +202,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ABossSwitchedOffDuringItsSummonFightsAgainWhenSwitchedBackOn()
+        {
+            ConsequenceBossAI boss = Arena(() => BossRig.ConsequenceBoss("Twisted Knight", new Vector3(0f, 0f, 6f), null));
+            boss.gameObject.SetActive(true);
+            boss.AllowCombat();
+            Assert.True(EngineHost.RunUntil(() => boss.IsSummoning, 5f));
+
+            boss.gameObject.SetActive(false);
+            EngineHost.Step();
+            boss.gameObject.SetActive(true);
+            boss.AllowCombat();
+            List<int> hits = PlayerHits();
+            Run(4f);
+
+            Assert.False(boss.IsSummoning);
+            Assert.Contains(hits, amount => amount == 16 || amount == 24);
+        }
+
+        [Fact]
         public void TheBossBarShowsTheNameAndFollowsTheBossHealthUntilHidden()
         {
             ConsequenceBossAI boss = Arena(() => BossRig.ConsequenceBoss("Twisted Knight", new Vector3(0f, 0f, 20f), null));
