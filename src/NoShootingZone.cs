@@ -35,10 +35,10 @@ public class NoShootingZone : MonoBehaviour
 
     private PlayerCrossbowShooter GetShooter(Collider other)
     {
-        // When assigned, this shooter is toggled by any entering collider, not only the player's.
+        // When assigned, this shooter is toggled only by a collider of its own hierarchy.
         if (playerShooter != null)
         {
-            return playerShooter;
+            return other != null && other.transform.root == playerShooter.transform.root ? playerShooter : null;
         }
 
         if (other == null)

@@ -128,12 +128,27 @@ namespace Tests
             Assert.Equal(0, Orc.CurrentHealth);
         }
 
-        // Job 3: inside the Wilds' NoShootingZone no shot fires; after walking out the crossbow works again.
-        [Fact]
-        public void NoShootingZoneSilencesTheCrossbowUntilThePlayerLeaves()
+        // Job 3: inside the Wilds' NoShootingZone no shot fires, even after another body passed through (with the
+        // shooter assigned to the zone or not); after walking out the crossbow works again.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void NoShootingZoneSilencesTheCrossbowUntilThePlayerLeaves(bool shooterAssigned)
         {
             Boot(GameScenes.Wilds);
+            NoShootingZone zone = Find<NoShootingZone>();
+            if (shooterAssigned)
+            {
+                SceneKit.Set(zone, "playerShooter", Shooter);
+            }
+
             CommandHost.Hold("a", 1.2f);
+            GameObject passer = SceneKit.Node("Passer", null, zone.transform.position + new Vector3(0f, 0f, 1.5f));
+            passer.AddComponent<SphereCollider>();
+            passer.AddComponent<Rigidbody>().isKinematic = true;
+            Run(0.1f);
+            passer.transform.position += new Vector3(0f, 0f, 30f);
+            Run(0.1f);
             Assert.False(Shooter.CanShootInCurrentZone);
             AimAndShoot(0f, -10f);
             Run(0.5f);
