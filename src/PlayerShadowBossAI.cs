@@ -369,7 +369,7 @@ public sealed class PlayerShadowBossAI:ConsequenceBossAI
 
         float ratio=(float)current/max;
         // At 70 of 100 health the ratio is 0.7, which gives phase 2.
-        int nextPhase=ratio<=DestinationTolerance?3:ratio<=0.7f?2:1;
+        int nextPhase=ratio<=0.35f?3:ratio<=0.7f?2:1;
 
         if(nextPhase==CurrentPhase)
         {
