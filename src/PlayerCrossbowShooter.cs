@@ -520,7 +520,7 @@ public class PlayerCrossbowShooter : MonoBehaviour
         ShowHandCrossbow();
         PlayShootAnimation();
 
-        if (!spawnArrowByAnimationEvent)
+        if (!spawnArrowByAnimationEvent || !HasAnimatorParameter(shootParameterName))
         {
             if (arrowSpawnRoutine != null)
             {
