@@ -55,12 +55,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(false, true)]
-        [InlineData(true, false)]
-        public void AWallBetweenHidesThePlayerFromAnEnemyThatWouldSeeIt(bool wall, bool noticed)
+        [InlineData(false, true, true)]
+        [InlineData(true, true, false)]
+        [InlineData(true, false, true)]
+        public void AWallBetweenHidesThePlayerFromAnEnemyThatWouldSeeIt(bool wall, bool sightNeeded, bool noticed)
         {
             EnemyAIBase orc = Wilds("Orc Brute");
             Hold(orc);
+            SceneKit.Set(orc.GetComponent<EnemyVisibility>(), "requireLineOfSight", sightNeeded);
             Vector3 at = orc.transform.position;
             Player.transform.position = at + new Vector3(0f, 0f, -6f);
             if (wall)
@@ -86,6 +88,29 @@ namespace Tests
             Assert.True(hits.Count >= 2);
             Assert.All(hits, amount => Assert.Equal(14, amount));
             Assert.InRange(hits.Count, attacks - 1, attacks);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnEnemySwitchedOffMidAttackOrStaggerFightsOnWhenSwitchedBackOn(bool staggered)
+        {
+            EnemyAIBase orc = Wilds("Orc Brute");
+            Player.transform.position = orc.transform.position + new Vector3(0f, 0f, -1.5f);
+            Assert.True(EngineHost.RunUntil(() => orc.IsPerformingAttack, 3f));
+            if (staggered)
+            {
+                orc.GetComponent<HealthComponent>().TakeDamage(1);
+                Assert.Equal(EnemyAIState.Hit, orc.CurrentState);
+            }
+
+            orc.gameObject.SetActive(false);
+            EngineHost.Step();
+            orc.gameObject.SetActive(true);
+            List<int> hits = PlayerHits();
+            Run(3f);
+
+            Assert.NotEmpty(hits);
         }
 
         [Fact]
