@@ -100,7 +100,9 @@ namespace UnityEngine
             set => isEnabled = value;
         }
 
-        public bool isActiveAndEnabled => isEnabled && gameObjectRef != null && gameObjectRef.activeInHierarchy && !IsDestroyed;
+        // As in Unity, a script counts as active and enabled only from its OnEnable on, so not in its Awake.
+        public bool isActiveAndEnabled => isEnabled && gameObjectRef != null && gameObjectRef.activeInHierarchy && !IsDestroyed
+            && (!(this is MonoBehaviour behaviour) || behaviour.enableCalled);
 
         internal override bool IsSwitchedOn => isEnabled;
     }
