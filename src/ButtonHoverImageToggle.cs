@@ -59,15 +59,15 @@ public class ButtonHoverImageToggle : MonoBehaviour, IPointerEnterHandler, IPoin
             return;
         }
 
-        // An Image on this object wins over any child Image, so a button's own background would be
-        // the one toggled.
-        targetImage = GetComponent<Image>();
-        if (targetImage != null)
+        // The Image on this object takes the pointer's raycasts, so hiding it would stop the pointer
+        // events; only a child Image is toggled. Passing true also finds Images on inactive children.
+        foreach (Image image in GetComponentsInChildren<Image>(true))
         {
-            return;
+            if (image.gameObject != gameObject)
+            {
+                targetImage = image;
+                return;
+            }
         }
-
-        // Passing true also finds Images on inactive children.
-        targetImage = GetComponentInChildren<Image>(true);
     }
 }

@@ -427,7 +427,8 @@ namespace Tests
         }
 
         // Job 8: a hover toggle shows its image only while the pointer is over the button (a button hidden under
-        // the pointer comes back unlit); the settings panel's PanelView shows and hides the backdrop with it.
+        // the pointer comes back unlit; with no image assigned it takes a child's, never the button's own raycast
+        // Image); the settings panel's PanelView shows and hides the backdrop with it.
         [Fact]
         public void HoverImageFollowsThePointerAndPanelViewFollowsItsPanel()
         {
@@ -448,6 +449,14 @@ namespace Tests
             Typed.Click("BackButton");
             Assert.False(backdrop.activeSelf);
             Assert.False(highlight.enabled);
+
+            Button plain = SceneKit.Button(Named("Settings").transform.parent, "Plain");
+            Image glow = SceneKit.Image(plain.transform, "Glow");
+            SceneKit.Add<ButtonHoverImageToggle>(plain.gameObject);
+            Assert.True(plain.GetComponent<Image>().enabled);
+            Assert.False(glow.enabled);
+            Send("Plain", ExecuteEvents.pointerEnterHandler);
+            Assert.True(glow.enabled);
         }
     }
 }
