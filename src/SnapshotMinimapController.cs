@@ -70,6 +70,7 @@ public sealed class SnapshotMinimapController : MonoBehaviour
     private bool hasWorldBounds;
     private float nextTargetRefreshTime;
     private Sprite generatedCircleSprite;
+    private Camera generatedSnapshotCamera;
     private Coroutine snapshotRoutine;
 
     private Transform PlayerTransform => playerMovement != null ? playerMovement.transform : null;
@@ -138,6 +139,12 @@ public sealed class SnapshotMinimapController : MonoBehaviour
             // The sprite does not own its texture, so both are destroyed.
             Destroy(generatedCircleSprite.texture);
             Destroy(generatedCircleSprite);
+        }
+
+        // Its DontSave flag keeps the generated camera over scene loads, so it goes with the minimap.
+        if (generatedSnapshotCamera != null)
+        {
+            Destroy(generatedSnapshotCamera.gameObject);
         }
     }
 
@@ -218,8 +225,8 @@ public sealed class SnapshotMinimapController : MonoBehaviour
     private void ScheduleSnapshotCapture()
     {
         // A coroutine cannot start on an inactive or disabled component, so the capture runs at
-        // once in that case.
-        if (!isActiveAndEnabled)
+        // once in that case. isActiveAndEnabled is still false in Awake, so the flags are read.
+        if (!enabled || !gameObject.activeInHierarchy)
         {
             CaptureSnapshot();
             return;
@@ -402,6 +409,7 @@ public sealed class SnapshotMinimapController : MonoBehaviour
         };
 
         snapshotCamera = cameraObject.AddComponent<Camera>();
+        generatedSnapshotCamera = snapshotCamera;
         return snapshotCamera;
     }
 
@@ -469,8 +477,10 @@ public sealed class SnapshotMinimapController : MonoBehaviour
         if (rotateMapWithPlayer)
         {
             // Map and icons turn by the same yaw, so quest and tracked markers line up with the
-            // rotated picture.
+            // rotated picture. The image turns about its centre, so its shift turns too and the
+            // player's spot stays at the circle centre.
             mapRect.localRotation = Quaternion.Euler(0f, 0f, PlayerTransform.eulerAngles.y);
+            mapRect.anchoredPosition = -(Vector2)(mapRect.localRotation * playerPosition);
         }
         else
         {
@@ -529,8 +539,10 @@ public sealed class SnapshotMinimapController : MonoBehaviour
 
         if (rotatePlayerIcon)
         {
+            // A map turned with the player already shows the player's yaw, so the icon turns by it
+            // too and shows the source's heading on that map.
             float iconAngle = TryGetPlayerIconAngle(out float sourceAngle)
-                ? sourceAngle + playerIconRotationOffset
+                ? sourceAngle + (rotateMapWithPlayer ? PlayerTransform.eulerAngles.y : 0f) + playerIconRotationOffset
                 : playerIconRotationOffset;
             playerIcon.rectTransform.localRotation = Quaternion.Euler(0f, 0f, iconAngle);
         }

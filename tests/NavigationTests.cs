@@ -393,6 +393,41 @@ namespace Tests
             Assert.True(Mathf.Abs(Mathf.DeltaAngle(expected, angle)) < 3f, $"icon at {angle}");
         }
 
+        // A map turned with the player keeps the player's spot at the circle centre and the pin on its point, and the
+        // icon, turned by the player's heading on the map, points up: walking north-east, aiming east.
+        [Fact]
+        public void MapTurnedWithThePlayerStaysCentredAndHeadingUp()
+        {
+            BootWith(GameScenes.Hub);
+            SceneKit.Set(Minimap, "rotateMapWithPlayer", true);
+            SceneKit.Set(Minimap, "playerRotationSource", MinimapPlayerRotationSource.TransformForward);
+            CommandHost.Hold("d", 1f);
+            CommandHost.Hold("w", 0.6f);
+            Run(0.5f);
+            CommandHost.Aim(Player.transform.position.x + 5f, Player.transform.position.z);
+            Run(0.5f);
+
+            RectTransform map = Map.rectTransform;
+            // The snapshot's centre is the ground's centre, the world origin.
+            Vector2 OnMap(Vector3 world) => map.anchoredPosition + (Vector2)(map.localRotation * (new Vector2(world.x, world.z) * PixelsPerMetre));
+            Assert.InRange(map.localEulerAngles.z, 89f, 91f);
+            AssertNear(Vector2.zero, OnMap(Player.transform.position), 0.1f);
+            AssertNear(OnMap(Arrow.CurrentTarget.WorldPosition), QuestPin.rectTransform.anchoredPosition, 0.1f);
+            Assert.True(Mathf.Abs(Mathf.DeltaAngle(0f, PlayerIcon.rectTransform.localEulerAngles.z)) < 1f);
+        }
+
+        // The snapshot waits for the first frame, so what the scene places after the minimap wakes is in its picture.
+        [Fact]
+        public void SnapshotWaitsForTheRestOfTheScene()
+        {
+            BootWith(GameScenes.Hub);
+            SnapshotMinimapController later = SceneKit.Add<SnapshotMinimapController>(SceneKit.Node("Later Minimap"));
+            SceneKit.Node("Far Rock", null, new Vector3(150f, 0f, 0f)).AddComponent<MeshRenderer>();
+            Run(0.1f);
+
+            Assert.True(((Bounds)SceneKit.Get(later, "worldBounds")).Contains(new Vector3(150f, 0f, 0f)));
+        }
+
         // With its default setting the minimap switches the older 3D arrow off; the scenes keep both.
         [Fact]
         public void MinimapSwitchesTheArrowOffOnlyWhenSoSet()
