@@ -247,6 +247,15 @@ namespace TheLastPotion.Progress
         }
     }
 
+    // Start subscribes the first time, after restoring; an enable after a disable subscribes again.
+    private void OnEnable()
+    {
+        if (manager != null)
+        {
+            Subscribe();
+        }
+    }
+
     private void OnDisable()
     {
         // A manager of null means Start never ran, so no half-restored state gets written.
