@@ -157,6 +157,12 @@ namespace Tests
 
             health.TakeDamage(25);
             Assert.Equal(75, Progress.GetPlayerSnapshot().CurrentHealth);
+
+            // Switched off and on again, the bridge records the changes once more.
+            Player.GetComponent<PlayerProgressBridge>().enabled = false;
+            Player.GetComponent<PlayerProgressBridge>().enabled = true;
+            health.TakeDamage(25);
+            Assert.Equal(50, Progress.GetPlayerSnapshot().CurrentHealth);
         }
 
         // Job 2: a damaged file leaves fresh progress and says so.
@@ -312,7 +318,8 @@ namespace Tests
             Assert.Equal(GameScenes.Hub, ActiveScene);
         }
 
-        // Job 5: gold gains count up a coin at a time on real time; spending refuses more than there is.
+        // Job 5: gold gains count up a coin at a time on real time; spending refuses more than there is; a load or a
+        // new game drops a gain still being counted.
         [Fact]
         public void GoldCountsUpCoinByCoinAndSpendingIsBounded()
         {
@@ -336,6 +343,17 @@ namespace Tests
             Assert.True(Progress.TrySpendGold(135));
             Assert.Equal(0, Progress.Gold);
             Run(1f);
+            Assert.Equal(0, Progress.Gold);
+
+            Progress.AddGold(100);
+            Run(0.2f);
+            Assert.True(Progress.LoadGame());
+            Run(3f);
+            Assert.Equal(5, Progress.Gold);
+            Progress.AddGold(100);
+            Run(0.2f);
+            Progress.StartNewGame();
+            Run(3f);
             Assert.Equal(0, Progress.Gold);
         }
 

@@ -234,6 +234,8 @@ namespace TheLastPotion.Progress
         {
             DeleteSave();
             ClearFullHealthRestoreRequest();
+            // Gold still being counted belongs to the old progress; the running count then ends.
+            pendingAnimatedGoldGain = 0;
             data = CreateNewSaveData();
             LoadedSaveThisSession = false;
             data.lastSceneName = firstSceneName ?? string.Empty;
@@ -246,6 +248,7 @@ namespace TheLastPotion.Progress
         {
             DeleteSave();
             ClearFullHealthRestoreRequest();
+            pendingAnimatedGoldGain = 0;
             data = CreateNewSaveData();
             LoadedSaveThisSession = false;
             RaiseAllChanged();
@@ -255,7 +258,8 @@ namespace TheLastPotion.Progress
         public bool LoadGame()
         {
             // Any read, parse or migration failure falls back to fresh progress and returns false.
-            // Every path raises both events.
+            // Every path raises both events. Gold still being counted belongs to the old progress.
+            pendingAnimatedGoldGain = 0;
             try
             {
                 if (!HasSaveFile)
