@@ -176,11 +176,14 @@ public sealed class GameAudioManager : MonoBehaviour
         BindAudioInActiveScene();
 
         // Sources spawned since the last fade are picked up and given the current ducking factor
-        // straight away.
+        // straight away; while a fade runs, it moves them itself.
         if (worldDuckingOwners.Count > 0)
         {
             RefreshWorldDuckedSources();
-            ApplyWorldDuckingMultiplier(WorldDuckingMultiplier);
+            if (worldDuckingRoutine == null)
+            {
+                ApplyWorldDuckingMultiplier(WorldDuckingMultiplier);
+            }
         }
     }
 
@@ -431,8 +434,8 @@ public sealed class GameAudioManager : MonoBehaviour
             ? Mathf.Clamp01(volumeScale)
             : Mathf.Clamp01(SfxVolume * volumeScale);
         // Example: with a 0.8 scale and 0.5 ducking, the source plays at 0.4. The undiminished 0.8
-        // is recorded as its base volume.
-        source.volume = Mathf.Clamp01(worldSourceVolume * WorldDuckingMultiplier);
+        // is recorded as its base volume. A sound that ignores the listener pause is never ducked.
+        source.volume = Mathf.Clamp01(worldSourceVolume * (ignoreListenerPause ? 1f : WorldDuckingMultiplier));
         source.spatialBlend = audioData != null ? audioData.SpatialBlend : 1f;
         source.minDistance = audioData != null ? audioData.MinDistance : 10f;
         source.maxDistance = audioData != null ? audioData.MaxDistance : 35f;
@@ -440,7 +443,7 @@ public sealed class GameAudioManager : MonoBehaviour
         source.dopplerLevel = 0f;
         source.priority = 128;
         source.Play();
-        if (worldDuckingOwners.Count > 0)
+        if (worldDuckingOwners.Count > 0 && !ignoreListenerPause)
         {
             worldDuckedSources[source] = worldSourceVolume;
         }
