@@ -224,13 +224,14 @@ public class TopDownCameraFollow : MonoBehaviour
             }
 
             // Colliders often live on a child or sibling of the mesh, so the nearest parent
-            // renderer is used when the collider's object has none. The engine's null check is used, as
-            // a missing component can be a fake null object that ?? would keep.
+            // renderer is used when the collider's object has none. The engine's null check is used,
+            // as a missing component can be a fake null object that ?? would keep.
             Renderer renderer = collider.GetComponent<Renderer>();
             if (renderer == null)
             {
                 renderer = collider.GetComponentInParent<Renderer>();
             }
+
             if (renderer == null || !renderer.enabled || renderer.transform.IsChildOf(target))
             {
                 continue;
