@@ -205,6 +205,8 @@ public sealed class HealingPotionInventory : MonoBehaviour
             main.loop = false;
             main.playOnAwake = false;
             main.prewarm = false;
+            // A playing system refuses a new duration, so an aura still running is stopped first.
+            particle.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             // The value is only ever raised, so a longer authored duration is kept.
             main.duration = Mathf.Max(main.duration, HealingEffectDuration);
             main.startColor = new ParticleSystem.MinMaxGradient(HealingGreenSoft, HealingGreenCore);
