@@ -319,16 +319,22 @@ namespace Tests
 
         // ---- the trigger's rules ----
 
-        [Theory]
-        [InlineData(false, true)]
-        [InlineData(true, false)]
-        public void AQuestIssuedWhileThePlayerStaysInTheVolumeStartsTheEncounterButNotAfterTheyLeft(bool leaveFirst, bool starts)
+        /// <summary>Loads the Story from a save with the hub tutorial done and no quest issued yet.</summary>
+        private static ConsequenceEncounterController BootStoryBeforeTheQuest()
         {
             Boot(GameScenes.FirstScene);
             ProgressManager.EnsureInstance().MarkHubTutorialCompleted();
             Assert.True(ProgressManager.Instance.SaveGame(false));
             Restart(GameScenes.Story);
-            var encounter = Find<ConsequenceEncounterController>();
+            return Find<ConsequenceEncounterController>();
+        }
+
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void AQuestIssuedWhileThePlayerStaysInTheVolumeStartsTheEncounterButNotAfterTheyLeft(bool leaveFirst, bool starts)
+        {
+            var encounter = BootStoryBeforeTheQuest();
 
             PutPlayerAt(StoryRig.ConsequenceCenter);
             Run(0.3f);
@@ -347,11 +353,7 @@ namespace Tests
         [Fact]
         public void ADeathAfterVisitingTheVolumeBeforeTheQuestLeavesTheEncounterToStartLater()
         {
-            Boot(GameScenes.FirstScene);
-            ProgressManager.EnsureInstance().MarkHubTutorialCompleted();
-            Assert.True(ProgressManager.Instance.SaveGame(false));
-            Restart(GameScenes.Story);
-            var encounter = Find<ConsequenceEncounterController>();
+            var encounter = BootStoryBeforeTheQuest();
             PutPlayerAt(StoryRig.ConsequenceCenter);
             PutPlayerAt(Vector3.zero);
 
