@@ -332,13 +332,13 @@ public sealed class FirstGameIntroSequence : MonoBehaviour
         if (pressed)
         {
             inputConsumedThisFrame = true;
-            StartCoroutine(ReleaseInputConsumeAtEndOfFrame());
+            StartCoroutine(ReleaseInputConsumeNextFrame());
         }
 
         return pressed;
     }
 
-    private IEnumerator ReleaseInputConsumeAtEndOfFrame()
+    private IEnumerator ReleaseInputConsumeNextFrame()
     {
         yield return null;
         inputConsumedThisFrame = false;
