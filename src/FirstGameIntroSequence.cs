@@ -532,12 +532,12 @@ public sealed class FirstGameIntroSequence : MonoBehaviour
 
     private void ApplyAudioMultiplier(float multiplier)
     {
-        float value = Mathf.Clamp01(multiplier);
+        float clampedMultiplier = Mathf.Clamp01(multiplier);
         foreach (KeyValuePair<AudioSource, float> pair in mutedAudioSources)
         {
             if (pair.Key != null)
             {
-                pair.Key.volume = pair.Value * value;
+                pair.Key.volume = pair.Value * clampedMultiplier;
             }
         }
     }
