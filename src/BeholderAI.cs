@@ -36,7 +36,7 @@ public class BeholderAI : EnemyHybridAI
         mediumAttack.range = 2.4f;
         mediumAttack.damage = 12;
         mediumAttack.cooldown = 1.8f;
-        mediumAttack.damageDelay = DestinationTolerance;
+        mediumAttack.damageDelay = 0.35f;
         mediumAttack.duration = 1.1f;
         mediumAttack.useProjectile = false;
 
@@ -46,7 +46,7 @@ public class BeholderAI : EnemyHybridAI
         farAttack.range = 10f;
         farAttack.damage = 12;
         farAttack.cooldown = 2.5f;
-        farAttack.damageDelay = DestinationTolerance;
+        farAttack.damageDelay = 0.35f;
         farAttack.duration = 1f;
         farAttack.useProjectile = true;
         farAttack.projectileCount = 1;
