@@ -1509,8 +1509,7 @@ public abstract class EnemyAIBase : MonoBehaviour
             return false;
         }
 
-        destination = guardedDestination;
-        return agent.SetDestination(destination);
+        return agent.SetDestination(guardedDestination);
     }
 
     protected virtual void ApplyPhysicalNavigationObstacleGuard()
