@@ -183,10 +183,10 @@ public class PlayerStealthAbility : MonoBehaviour
 
     public void SetStealthLevel(StealthLevel level)
     {
-        var normalized = Mathf.Max(0.01f, maxStealthEnergy);
+        var currentMax = Mathf.Max(0.01f, maxStealthEnergy);
         // The fill fraction is kept across a level change. For example, 2 of 4 at Level1 becomes 3
         // of 6 at Level2.
-        var ratio = Mathf.Clamp01(CurrentStealthEnergy / normalized);
+        var ratio = Mathf.Clamp01(CurrentStealthEnergy / currentMax);
 
         stealthLevel = level;
         maxStealthEnergy = GetDurationForLevel(level);
