@@ -413,10 +413,10 @@ public class PlayerCrossbowShooter : MonoBehaviour
 
         if (playerRigidbody != null)
         {
-            Vector3 horizontalVelocity = playerRigidbody.linearVelocity;
+            Vector3 velocity = playerRigidbody.linearVelocity;
             // Only the horizontal motion is stopped. Vertical velocity is kept so that gravity and
             // jumps carry on during the shot.
-            playerRigidbody.linearVelocity = new Vector3(0f, horizontalVelocity.y, 0f);
+            playerRigidbody.linearVelocity = new Vector3(0f, velocity.y, 0f);
             playerRigidbody.angularVelocity = Vector3.zero;
         }
 
