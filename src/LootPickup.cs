@@ -398,9 +398,9 @@ public sealed class LootPickup : MonoBehaviour
         if (currentPlayerTransform == null)
             return float.PositiveInfinity;
 
-        Vector3 toPickup = currentPlayerTransform.position - transform.position;
-        toPickup.y = 0f;
-        return toPickup.magnitude;
+        Vector3 toPlayer = currentPlayerTransform.position - transform.position;
+        toPlayer.y = 0f;
+        return toPlayer.magnitude;
     }
 
     private void ClearCurrentPlayer()
