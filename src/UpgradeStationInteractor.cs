@@ -548,8 +548,7 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
             return;
         }
 
-        var parameters = npcAnimator.parameters;
-        foreach (var parameter in parameters)
+        foreach (var parameter in npcAnimator.parameters)
         {
             if (parameter.type == AnimatorControllerParameterType.Bool && parameter.name == talkingBoolName)
             {
