@@ -249,9 +249,9 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
         }
 
         var firstMeeting = !progressManager.BlacksmithIntroduced;
-        var data = firstMeeting ? GetFirstMeetingDialogue() : GetRepeatDialogue();
+        var dialogue = firstMeeting ? GetFirstMeetingDialogue() : GetRepeatDialogue();
         // A null dialogue skips the greeting and goes straight to the shop.
-        if (data == null)
+        if (dialogue == null)
         {
             OpenWindow();
             return;
@@ -263,7 +263,7 @@ public sealed class UpgradeStationInteractor : MonoBehaviour
 
         // The callback runs only when the dialogue ends. A first meeting is marked as done only
         // there, so an interrupted greeting plays again on the next visit.
-        var started = dialogueRunner.TryStartDialogue(data, this, () =>
+        var started = dialogueRunner.TryStartDialogue(dialogue, this, () =>
         {
             dialogueInProgress = false;
             if (firstMeeting)
