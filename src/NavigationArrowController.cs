@@ -383,26 +383,26 @@ public sealed class NavigationArrowController : MonoBehaviour
         // camera's pitch.
         localTarget += Vector3.up * GetBobOffset();
 
-        if (base.transform.parent == targetCamera.transform)
+        if (transform.parent == targetCamera.transform)
         {
             // The first placement after attaching, or when sharpness is zero, jumps straight to
             // the anchor and does not glide in from the old position.
             if (!localPositionInitialized || cameraLocalFollowSharpness <= 0f)
             {
-                base.transform.localPosition = localTarget;
+                transform.localPosition = localTarget;
                 localPositionInitialized = true;
             }
             else
             {
                 float localFactor = DampFactor(cameraLocalFollowSharpness);
-                base.transform.localPosition = Vector3.Lerp(base.transform.localPosition, localTarget, localFactor);
+                transform.localPosition = Vector3.Lerp(transform.localPosition, localTarget, localFactor);
             }
         }
         else
         {
             // Совместимый режим для пользовательской вложенной иерархии.
             // Он использует локальную ось Up самой камеры, поэтому кривая или наклонённая камера всё ещё правильно располагает стрелку в видимом экраном.
-            base.transform.position = anchoredWorldPoint + targetCamera.transform.up * GetBobOffset();
+            transform.position = anchoredWorldPoint + targetCamera.transform.up * GetBobOffset();
             localPositionInitialized = true;
         }
     }
@@ -411,7 +411,7 @@ public sealed class NavigationArrowController : MonoBehaviour
     {
         Vector3 desiredPosition = player.position + worldOffset + Vector3.up * GetBobOffset();
         float factor = DampFactor(followSharpness);
-        base.transform.position = Vector3.Lerp(base.transform.position, desiredPosition, factor);
+        transform.position = Vector3.Lerp(transform.position, desiredPosition, factor);
     }
 
     private float GetBobOffset()
