@@ -907,7 +907,7 @@ public sealed class NavigationArrowController : MonoBehaviour
 
         // When the renderer cache is empty, it is rebuilt before renderers are toggled
         // individually.
-        if ((arrowRenderers == null || arrowRenderers.Length == 0))
+        if (arrowRenderers == null || arrowRenderers.Length == 0)
             CacheRenderers();
 
         if (arrowRenderers == null)
