@@ -79,8 +79,8 @@ public sealed class CharacterAudioEmitter : MonoBehaviour
         ResolveReferences();
         ResolveProfile();
         // Subscribe only while active and enabled; otherwise OnEnable calls Rebind again later.
-        // Unsubscribe first so handlers stay attached to the old references, not the newly found
-        // ones.
+        // Unsubscribe runs first, so handlers come off the old references they were attached to,
+        // not off the newly found ones.
         if (isActiveAndEnabled) Subscribe();
     }
 
