@@ -343,8 +343,8 @@ public sealed class NavigationArrowController : MonoBehaviour
 
     private float GetArrivalHideDistance()
     {
-        // A target's own arrival distance is returned without the 0.1 minimum that applies to the
-        // default.
+        // A target's own arrival distance is returned as it is; its property already floors it at
+        // 0.1, as the Max below does for the default.
         if (currentTarget != null && currentTarget.OverridesArrivalDistance)
             return currentTarget.ArrivalDistance;
 
