@@ -104,7 +104,7 @@ public sealed class GameAudioData : ScriptableObject
     public float DialogueTypingMinInterval => Mathf.Max(0.02f, dialogueTypingMinInterval);
 
     /// <summary>
-    /// Runs only in the editor, so this limits Inspector values; the clamped properties below
+    /// Runs only in the editor, so this limits Inspector values; the clamped properties above
     /// enforce the same limits at runtime.
     /// </summary>
     private void OnValidate()
