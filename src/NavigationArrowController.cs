@@ -343,8 +343,8 @@ public sealed class NavigationArrowController : MonoBehaviour
 
     private float GetArrivalHideDistance()
     {
-        // A target's own arrival distance is returned without the 0.1 minimum that applies to the
-        // default.
+        // A target's own arrival distance is returned as it is; its property already floors it at
+        // 0.1, as the Max below does for the default.
         if (currentTarget != null && currentTarget.OverridesArrivalDistance)
             return currentTarget.ArrivalDistance;
 
@@ -383,26 +383,26 @@ public sealed class NavigationArrowController : MonoBehaviour
         // camera's pitch.
         localTarget += Vector3.up * GetBobOffset();
 
-        if (base.transform.parent == targetCamera.transform)
+        if (transform.parent == targetCamera.transform)
         {
             // The first placement after attaching, or when sharpness is zero, jumps straight to
             // the anchor and does not glide in from the old position.
             if (!localPositionInitialized || cameraLocalFollowSharpness <= 0f)
             {
-                base.transform.localPosition = localTarget;
+                transform.localPosition = localTarget;
                 localPositionInitialized = true;
             }
             else
             {
                 float localFactor = DampFactor(cameraLocalFollowSharpness);
-                base.transform.localPosition = Vector3.Lerp(base.transform.localPosition, localTarget, localFactor);
+                transform.localPosition = Vector3.Lerp(transform.localPosition, localTarget, localFactor);
             }
         }
         else
         {
             // Совместимый режим для пользовательской вложенной иерархии.
             // Он использует локальную ось Up самой камеры, поэтому кривая или наклонённая камера всё ещё правильно располагает стрелку в видимом экраном.
-            base.transform.position = anchoredWorldPoint + targetCamera.transform.up * GetBobOffset();
+            transform.position = anchoredWorldPoint + targetCamera.transform.up * GetBobOffset();
             localPositionInitialized = true;
         }
     }
@@ -411,7 +411,7 @@ public sealed class NavigationArrowController : MonoBehaviour
     {
         Vector3 desiredPosition = player.position + worldOffset + Vector3.up * GetBobOffset();
         float factor = DampFactor(followSharpness);
-        base.transform.position = Vector3.Lerp(base.transform.position, desiredPosition, factor);
+        transform.position = Vector3.Lerp(transform.position, desiredPosition, factor);
     }
 
     private float GetBobOffset()
@@ -907,7 +907,7 @@ public sealed class NavigationArrowController : MonoBehaviour
 
         // When the renderer cache is empty, it is rebuilt before renderers are toggled
         // individually.
-        if ((arrowRenderers == null || arrowRenderers.Length == 0))
+        if (arrowRenderers == null || arrowRenderers.Length == 0)
             CacheRenderers();
 
         if (arrowRenderers == null)
