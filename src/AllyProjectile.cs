@@ -30,7 +30,7 @@ public class AllyProjectile : EnemyProjectile
             return;
         }
 
-        // Summons pass through the local player.
+        // Ally shots pass through the local player.
         if (hitCollider.GetComponentInParent<PlayerHealth>() != null)
         {
             return;
